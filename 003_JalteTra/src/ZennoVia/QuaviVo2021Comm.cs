@@ -1,0 +1,358 @@
+using Misc;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using PropertyChanged;
+
+namespace ZennoVia
+{
+    /// <summary>
+    /// Byte transport used by QuaviVo2021ServiceClient. Addr selects the endpoint. Start and Stop run
+    /// a background reconnect loop. RecMsg delivers raw received chunks with no framing.
+    /// </summary>
+    public interface IQuaviVo2021Comm : INotifyPropertyChanged
+    {
+        string Addr { get; set; }
+
+
+        bool IsError { get; }
+        string ErrMsg { get; }
+
+
+        bool IsRunning { get; }
+
+
+        event Action<byte[]> RecMsg;
+
+
+        void Start();
+
+        void Stop();
+
+        void SendMsg(byte[] msg);
+    }
+
+
+    /// <summary>
+    /// TCP transport. Addr is converted with ToIPEndPoint on every connect attempt.
+    /// </summary>
+    public class QuaviVo2021Comm_TcpClient : IQuaviVo2021Comm
+    {
+        public event Action<byte[]> RecMsg;
+
+        public string Addr
+        {
+            get => addr;
+            set
+            {
+                if (string.Equals(addr, value, StringComparison.Ordinal))
+                    return;
+                addr = value;
+
+                // RemoteEp is computed from Addr, so it is notified along with it.
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(RemoteEp)));
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Addr)));
+            }
+        }
+        private IPEndPoint RemoteEp => Addr.ToIPEndPoint();
+
+        public bool IsError => !string.IsNullOrEmpty(ErrMsg);
+        public string ErrMsg
+        {
+            get => errMsg;
+            private set
+            {
+                if (string.Equals(errMsg, value, StringComparison.Ordinal))
+                    return;
+                errMsg = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsError)));
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ErrMsg)));
+            }
+        }
+
+        public bool IsRunning
+        {
+            get => isRunning;
+            private set
+            {
+                if (isRunning == value)
+                    return;
+                isRunning = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsRunning)));
+            }
+        }
+        public bool IsConnected
+        {
+            get => isConnected;
+            private set
+            {
+                if (isConnected == value)
+                    return;
+                isConnected = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsConnected)));
+            }
+        }
+
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private string addr;
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private string errMsg;
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private bool isRunning;
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private bool isConnected;
+        private Socket sock;
+        private CancellationTokenSource cancellation;
+        private CancellationTokenSource cancellation_waitforSend;
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Outgoing bytes waiting to be written. SendMsg appends to this list and SendTask drains
+        /// it.
+        /// </summary>
+        List<byte> sendBuf = new List<byte>();
+
+        public QuaviVo2021Comm_TcpClient()
+        {
+        }
+
+        public void Start()
+        {
+            if (IsRunning)
+                return;
+
+            IsRunning = true;
+            cancellation = new CancellationTokenSource();
+            Task.Factory.StartNew(OnTask, cancellation.Token);
+        }
+
+        /// <summary>
+        /// The socket is closed here only if it is connected. Otherwise the loops end through the
+        /// cancelled token.
+        /// </summary>
+        public void Stop()
+        {
+            if (!IsRunning)
+                return;
+
+            IsRunning = false;
+
+            cancellation.Cancel();
+
+            if (sock != null && sock.Connected)
+            {
+                sock.Close();
+                sock = null;
+            }
+        }
+
+        /// <summary>
+        /// Each connection starts with an empty send buffer and its own SendTask. ReceiveTask
+        /// blocks until the link drops, then the loop pauses 2 s before reconnecting.
+        /// </summary>
+        private void OnTask()
+        {
+            while (!cancellation.IsCancellationRequested)
+            {
+                ConnectTask();
+
+                if (IsConnected)
+                {
+                    sendBuf.Clear();
+                    Task.Factory.StartNew(SendTask, cancellation.Token);
+                    ReceiveTask();
+                }
+
+                try
+                {
+                    Task.Delay(2000, cancellation.Token).Wait();//延时2秒
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+            }
+            IsConnected = false;
+        }
+
+        /// <summary>
+        /// A new socket is created for every connection, because a closed socket cannot be reused.
+        /// The 1 s receive timeout makes the receive loop wake at least once a second to check for
+        /// cancellation.
+        /// </summary>
+        private void ConnectTask()
+        {
+            sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            sock.Blocking = true;
+            sock.ReceiveTimeout = 1000;
+            sock.SendTimeout = 1000;
+
+            while (!cancellation.IsCancellationRequested)
+            {
+                try
+                {
+                    // Only SocketException is caught here; any other failure is not retried.
+                    sock.Connect(RemoteEp);
+
+                    IsConnected = true;
+                    ErrMsg = null;
+                    break;
+                }
+                catch (SocketException ex)
+                {
+                    ErrMsg = ex.Message;
+                }
+
+                try
+                {
+                    Task.Delay(2000, cancellation.Token).Wait();//延时2秒
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+            }
+        }
+
+
+
+        private void ReceiveTask()
+        {
+            // 64 KiB receive buffer. Each chunk is copied out before RecMsg is raised, so the
+            // buffer can be reused.
+            Byte[] recv = new byte[65536];
+
+            while (!cancellation.IsCancellationRequested)
+            {
+                int recvLen;
+
+                try
+                {
+                    recvLen = sock.Receive(recv);
+                    if (recvLen == 0)
+                    {//阻塞模式下，仍可以读到0字节数据
+
+                        continue;
+                    }
+
+                }
+                catch (SocketException ex)
+                {
+                    if (ex.SocketErrorCode == SocketError.TimedOut)
+                    {   //阻塞模式下，超时，说明网络通畅，对方无数据
+
+                        continue;
+                    }
+                    else if (ex.SocketErrorCode == SocketError.ConnectionAborted || ex.SocketErrorCode == SocketError.ConnectionRefused || ex.SocketErrorCode == SocketError.ConnectionReset)
+                    {//服务器主动关闭，视情况重连
+
+                        IsConnected = false;
+
+
+                        return;
+                    }
+                    else
+                    {//网络异常，跳出
+
+                        IsConnected = false;
+
+
+                        break;
+                    }
+                }
+
+                // Copies exactly recvLen bytes, not the whole buffer.
+                RecMsg?.Invoke(recv.Take(recvLen).ToArray());
+            }
+
+            if (sock != null)
+            {
+                sock.Close();
+            }
+            IsConnected = false;
+        }
+
+        /// <summary>
+        /// Writes the queued bytes and removes only the count that Send reports. After a partial
+        /// send, the rest stays at the head of the buffer. It then waits without limit until
+        /// SendMsg cancels cancellation_waitforSend. A new token source is made on each round
+        /// because a cancelled one stays cancelled.
+        /// </summary>
+        private void SendTask()
+        {
+            while (!cancellation.IsCancellationRequested)
+            {
+                while (sendBuf.Count > 0)
+                {
+                    int sendCnt;
+
+                    try
+                    {
+                        sendCnt = sock.Send(sendBuf.ToArray());
+                    }
+                    catch (Exception)
+                    {
+                        IsConnected = false;
+                        break;
+                    }
+
+                    // A send that reports zero bytes is treated as a lost connection.
+                    if (sendCnt > 0)
+                        sendBuf.RemoveRange(0, sendCnt);
+                    else
+                    {
+                        IsConnected = false;
+
+                        break;
+                    }
+                }
+
+
+                cancellation_waitforSend = new CancellationTokenSource();
+                try
+                {
+                    Task.Delay(-1, cancellation_waitforSend.Token).Wait();//延时永久
+                }
+                catch (Exception)
+                { }
+            }
+
+        }
+
+        /// <summary>
+        /// Messages are dropped while not connected. Otherwise the bytes are queued and SendTask is
+        /// woken by cancelling its wait token.
+        /// </summary>
+        public void SendMsg(byte[] msg)
+        {
+            if (!IsConnected)
+                return;
+
+            sendBuf.AddRange(msg);
+
+            cancellation_waitforSend.Cancel();
+
+
+        }
+
+        protected void OnPropertyChanged(PropertyChangedEventArgs eventArgs)
+        {
+            PropertyChanged?.Invoke(this, eventArgs);
+        }
+
+    }
+
+}

@@ -1,0 +1,264 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO.Ports;
+using Misc;
+using System.Threading;
+using System.Threading.Tasks;
+using PropertyChanged;
+
+namespace ZennoVia
+{
+    /// <summary>
+    /// Serial transport for the board. A background loop opens the port named by Addr, passes
+    /// received bytes out through RecMsg, and retries every 2 s until Stop.
+    /// </summary>
+    public class QuaviVo2021Comm_SerialPort : IQuaviVo2021Comm
+    {
+        public string Addr
+        {
+            get => addr;
+            set
+            {
+                if (string.Equals(addr, value, StringComparison.Ordinal))
+                    return;
+                addr = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Addr)));
+            }
+        }
+        public bool IsError => !string.IsNullOrEmpty(ErrMsg);
+        public string ErrMsg
+        {
+            get => errMsg;
+            private set
+            {
+                if (string.Equals(errMsg, value, StringComparison.Ordinal))
+                    return;
+                errMsg = value;
+
+                // IsError is derived from ErrMsg, so both are notified together.
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsError)));
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ErrMsg)));
+            }
+        }
+
+        public bool IsConnected
+        {
+            get => isConnected;
+            private set
+            {
+                if (isConnected == value)
+                    return;
+                isConnected = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsConnected)));
+            }
+        }
+        public bool IsRunning
+        {
+            get => isRunning;
+            private set
+            {
+                if (isRunning == value)
+                    return;
+                isRunning = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsRunning)));
+            }
+        }
+
+        public event Action<byte[]> RecMsg;
+
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private string addr;
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private string errMsg;
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private bool isConnected;
+        [DoNotNotify]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        private bool isRunning;
+        private SerialPort sp;
+        private CancellationTokenSource cancellation;
+        private CancellationTokenSource cancellation_waitforSend;
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public QuaviVo2021Comm_SerialPort()
+        {
+            sp = new SerialPort();
+            sp.BaudRate = 230400;
+            sp.Parity = Parity.None;
+            sp.StopBits = StopBits.One;
+        }
+
+        /// <summary>
+        /// Messages are dropped while not connected. A write failure stores the message and clears
+        /// IsConnected, which ends ReceiveTask so that OnTask reconnects.
+        /// </summary>
+        public void SendMsg(byte[] msg)
+        {
+            if (!IsConnected)
+                return;
+            try
+            {
+                sp.Write(msg, 0, msg.Length);
+
+                ErrMsg = null;
+            }
+            catch (Exception ex)
+            {
+                ErrMsg = ex.Message;
+
+                IsConnected = false;
+            }
+        }
+
+        /// <summary>
+        /// Runs on a pool thread until cancelled. Each pass connects (retrying inside ConnectTask),
+        /// waits in ReceiveTask until the link is lost, then pauses 2 s. A cancelled delay throws,
+        /// which ends the loop, and IsConnected is cleared on the way out.
+        /// </summary>
+        private void OnTask()
+        {
+            while (!cancellation.IsCancellationRequested)
+            {
+                ConnectTask();
+                if (IsConnected)
+                {
+                    ReceiveTask();
+                }
+
+                try
+                {
+                    Task.Delay(2000, cancellation.Token).Wait();//延时2秒
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+            }
+            IsConnected = false;
+        }
+
+        /// <summary>
+        /// Retries Open every 2 s until it succeeds or is cancelled. The last failure message stays
+        /// in ErrMsg until a successful open clears it.
+        /// </summary>
+        private void ConnectTask()
+        {
+            sp.PortName = Addr;
+
+            while (!cancellation.IsCancellationRequested)
+            {
+                try
+                {
+                    sp.Open();
+
+                    IsConnected = true;
+                    ErrMsg = null;
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    ErrMsg = ex.Message;
+                }
+
+                try
+                {
+                    Task.Delay(2000, cancellation.Token).Wait();//延时2秒
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Data arrives through the port's DataReceived event, not in this loop. The loop only
+        /// keeps the handler attached while connected and checks IsConnected once a second. The
+        /// handler is detached before returning so the next connection does not attach it twice.
+        /// </summary>
+        private void ReceiveTask()
+        {
+            sp.DataReceived += Sp_DataReceived;
+            while (!cancellation.IsCancellationRequested)
+            {
+                if (!IsConnected)
+                {
+                    break;
+                }
+                try
+                {
+                    Task.Delay(1000, cancellation.Token).Wait();//延时1秒
+                }
+                catch (Exception)
+                {
+                    break;
+                }
+            }
+            sp.DataReceived -= Sp_DataReceived;
+        }
+
+
+     
+
+        #region Task
+        /// <summary>
+        /// A second call while running does nothing.
+        /// </summary>
+        public void Start()
+        {
+            if (IsRunning)
+                return;
+
+
+            IsRunning = true;
+
+            sp.PortName = Addr;
+            cancellation = new CancellationTokenSource();
+            Task.Factory.StartNew(OnTask, cancellation.Token);
+        }
+
+        /// <summary>
+        /// Reads whatever is buffered at this moment. Chunks are not aligned to frames; the
+        /// receiver reassembles them.
+        /// </summary>
+        private void Sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            var bufSize = sp.BytesToRead;
+            if (bufSize <= 0)
+                return;
+
+            byte[] recBuf = new byte[bufSize];
+            sp.Read(recBuf, 0, bufSize);
+
+            RecMsg?.Invoke(recBuf);
+        }
+
+        /// <summary>
+        /// Cancels first so the loops stop retrying, then closes the port.
+        /// </summary>
+        public void Stop()
+        {
+            if (!IsRunning)
+                return;
+
+            IsRunning = false;
+
+            cancellation.Cancel();
+
+            this.sp.Close();
+        }
+        #endregion
+
+        protected void OnPropertyChanged(PropertyChangedEventArgs eventArgs)
+        {
+            PropertyChanged?.Invoke(this, eventArgs);
+        }
+    }
+}
