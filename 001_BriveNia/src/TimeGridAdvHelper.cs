@@ -393,11 +393,6 @@ namespace BriveNia
             return TimeGridAdvHelperExt.GetData(this.DataPool, this.NewestTime, begin);
         }
     }
-    public interface IDateTimeUnit
-    {
-        DateTime dt { get; set; }
-    }
-
     public struct DateTimeUnit:IDateTimeUnit
     {
         public DateTime dt { get;set; }

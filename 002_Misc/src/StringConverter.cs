@@ -3,7 +3,7 @@ using System.Net;
 
 namespace Misc
 {
-    public class StringConverter
+    public static class StringConverter
     {
         private const string blank = @"\s*";        //空格的正则表达式函数
         private const string num = @"\d+";        //数字的正则表达式函数
@@ -12,7 +12,7 @@ namespace Misc
         /// 将字符串hostNameOrAddress转换为IPEndPoint
         /// </summary>
         /// <param name="hostNameOrAddress">字符串</param>
-        public static IPEndPoint ToIPEndPoint(string hostNameOrAddress)
+        public static IPEndPoint ToIPEndPoint(this string hostNameOrAddress)
         {
             if (string.IsNullOrEmpty(hostNameOrAddress))
                 return null;

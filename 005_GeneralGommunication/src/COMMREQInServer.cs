@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MISC;
+using Misc;
 using System.Linq;
 using System.Text;
 

@@ -12,7 +12,7 @@ namespace GeneralGommunication {
     }
 
     /// <summary>标注了该Attribute的属性, 完成了回调</summary>
-    [AttributeUsage(AttributeTargets.Property)]
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Method)]
     public class CallBackAttribute : Attribute {
         /// <summary>属性的类型, 用来做变量类型检查且AsyncDataHandler里的retData也需要符合该类型</summary>
         public Type RetType;

@@ -17,6 +17,7 @@ namespace GeneralGommunication
     /// </summary>
     public abstract class Dev7E : IDev7E
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         public int ErrCnt { get; protected set; } = 0;
         public bool IsConnected { get; private set; } = false;
 

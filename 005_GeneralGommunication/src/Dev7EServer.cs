@@ -15,6 +15,7 @@ namespace GeneralGommunication
     [AddINotifyPropertyChangedInterface]
     public abstract class Dev7EServer : IDev7EServer, IDisposable
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         public int ErrCnt { get; protected set; } = 0;
         public Dispatcher Dispatcher;
 

@@ -13,33 +13,6 @@ using PropertyChanged;
 namespace ZennoVia
 {
     /// <summary>
-    /// Byte transport used by QuaviVo2021ServiceClient. Addr selects the endpoint. Start and Stop run
-    /// a background reconnect loop. RecMsg delivers raw received chunks with no framing.
-    /// </summary>
-    public interface IQuaviVo2021Comm : INotifyPropertyChanged
-    {
-        string Addr { get; set; }
-
-
-        bool IsError { get; }
-        string ErrMsg { get; }
-
-
-        bool IsRunning { get; }
-
-
-        event Action<byte[]> RecMsg;
-
-
-        void Start();
-
-        void Stop();
-
-        void SendMsg(byte[] msg);
-    }
-
-
-    /// <summary>
     /// TCP transport. Addr is converted with ToIPEndPoint on every connect attempt.
     /// </summary>
     public class QuaviVo2021Comm_TcpClient : IQuaviVo2021Comm
