@@ -195,7 +195,7 @@ namespace GeneralGommunication
 
         private void TriggerDeviceConnectEvent(DeviceConnectEventArgs e)
         {
-            dispatcher.BeginInvoke(DeviceConnectEvent, this, e);
+            dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, DeviceConnectEvent, this, e);
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace GeneralGommunication
         {
             // BeginInvoke only queues the call, so the bytes are written after this method
             // returns.
-            dispatcher.BeginInvoke(SendMsgEvent, this, data);
+            dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, SendMsgEvent, this, data);
         }
 
 
@@ -213,7 +213,7 @@ namespace GeneralGommunication
         private void TriggerCurrTranAsyncDelegate()
         {
             // The arguments are read now, so currTran may be cleared right after this call.
-            dispatcher.BeginInvoke(currTran.asyncDelegate, currTran.asyncContext, currTran.retData);
+            dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, currTran.asyncDelegate, currTran.asyncContext, currTran.retData);
         }
 
         /// <summary>

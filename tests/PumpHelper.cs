@@ -1,0 +1,33 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Threading;
+
+namespace Tests
+{
+    /// <summary>
+    /// Pumps this thread's dispatcher (so DispatcherTimers tick and BeginInvoke calls run) until a
+    /// condition holds or the time runs out.
+    /// </summary>
+    static class PumpHelper
+    {
+        public static bool Until(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (sw.ElapsedMilliseconds > timeoutMs) return false;
+                For(10);
+            }
+            return true;
+        }
+
+        public static void For(int ms)
+        {
+            var frame = new DispatcherFrame();
+            var timer = new DispatcherTimer(DispatcherPriority.Normal) { Interval = TimeSpan.FromMilliseconds(ms) };
+            timer.Tick += (s, e) => { timer.Stop(); frame.Continue = false; };
+            timer.Start();
+            Dispatcher.PushFrame(frame);
+        }
+    }
+}
