@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using GeneralGommunication;
+
+namespace Tests
+{
+    /// <summary>
+    /// Device side of the Modbus tests, joined as a device program would join it: GComm_TcpListen
+    /// hands each socket to a GComm_TcpServer feeding a Modbus slave whose registers live in an
+    /// array. Only the station numbers in Answers are served.
+    /// </summary>
+    class ModbusDevice : IDisposable
+    {
+        public ushort[] Regs = new ushort[100];
+        public HashSet<int> Answers = new HashSet<int> { 1 };
+        public readonly string Addr;
+        GComm_TcpListen listen;
+        List<GComm_TcpServer> servers = new List<GComm_TcpServer>();
+
+        public ModbusDevice(Func<IModbusServer> newSlave)
+        {
+            Addr = "127.0.0.1:" + FreePort();
+            listen = new GComm_TcpListen { Addr = Addr };
+            listen.NewConnection += sock =>
+            {
+                var server = new GComm_TcpServer(sock);
+                newSlave().Init(Access(false), Access(true), buf => server.Write(buf), out var recMsg);
+                server.DataReceived += (s, buf) => recMsg(buf);
+                lock (servers) servers.Add(server);
+                server.Start();
+            };
+            listen.Start();
+        }
+
+        ModbusRegReadWriteHandler Access(bool write) => (deviceNo, regAddr, values) =>
+        {
+            if (!Answers.Contains(deviceNo)) return false;
+            if (write) Array.Copy(values, 0, Regs, regAddr, values.Length);
+            else Array.Copy(Regs, regAddr, values, 0, values.Length);
+            return true;
+        };
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            listen.Stop();
+            lock (servers) servers.ForEach(s => s.Stop());
+        }
+    }
+}
