@@ -42,13 +42,21 @@ namespace Tests
             return true;
         };
 
+        static int nextPort = 21000;
+
+        /// <summary>
+        /// A free port below the ephemeral range, so no outgoing connection can take it before the
+        /// listener binds it.
+        /// </summary>
         public static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            while (true)
+            {
+                int port = System.Threading.Interlocked.Increment(ref nextPort);
+                var l = new TcpListener(IPAddress.Loopback, port);
+                try { l.Start(); l.Stop(); return port; }
+                catch (SocketException) { }
+            }
         }
 
         public void Dispose()

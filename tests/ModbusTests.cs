@@ -14,7 +14,7 @@ namespace Tests
         {
             var client = new GComm_TcpClient { Addr = addr };
             client.Start();
-            Assert.True(PumpHelper.Until(() => client.IsConnected, 8000));
+            Assert.True(PumpHelper.Until(() => client.IsConnected, 8000), client.ErrMsg);
             return client;
         }
 
@@ -23,6 +23,8 @@ namespace Tests
         {
             using (var device = new ModbusDevice(() => new ModbusAsciiServer()))
             {
+                // the listener still accepts after more than a second without a connection
+                PumpHelper.For(1500);
                 var client = Connect(device.Addr);
                 var modbus = new ModbusAscii();
                 modbus.Init(client);

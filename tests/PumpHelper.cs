@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace Tests
@@ -10,6 +11,12 @@ namespace Tests
     /// </summary>
     static class PumpHelper
     {
+        static PumpHelper()
+        {
+            // Every link, listener and server holds a pool thread while it blocks on its socket.
+            ThreadPool.SetMinThreads(64, 64);
+        }
+
         public static bool Until(Func<bool> condition, int timeoutMs = 5000)
         {
             var sw = Stopwatch.StartNew();

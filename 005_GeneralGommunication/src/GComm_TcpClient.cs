@@ -200,7 +200,8 @@ namespace GeneralGommunication
                     len = sock.Receive(buf);
                     if (len == 0)
                     {
-                        continue;
+                        // The peer closed the connection; OnTask reconnects.
+                        break;
                     }
                 }
                 catch (SocketException e)

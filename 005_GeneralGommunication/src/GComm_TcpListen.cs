@@ -42,6 +42,10 @@ namespace GeneralGommunication {
                         // Accept throw and ends the loop.
                         cltSoct = fd_listen.Accept();
                     }
+                    catch (SocketException e) when (e.SocketErrorCode == SocketError.WouldBlock || e.SocketErrorCode == SocketError.TimedOut) {
+                        // On Linux the 1 s receive timeout also ends a waiting Accept; keep waiting.
+                        continue;
+                    }
                     catch (Exception) {
                         break;
                     }

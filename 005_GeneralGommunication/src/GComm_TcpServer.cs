@@ -106,7 +106,8 @@ namespace GeneralGommunication
                     len = sock.Receive(buf);
                     if (len == 0)
                     {
-                        continue;
+                        // The peer closed the connection.
+                        break;
                     }
                 }
                 catch (SocketException e)

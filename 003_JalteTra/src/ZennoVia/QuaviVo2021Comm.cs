@@ -216,9 +216,9 @@ namespace ZennoVia
                 {
                     recvLen = sock.Receive(recv);
                     if (recvLen == 0)
-                    {//阻塞模式下，仍可以读到0字节数据
+                    {//对方关闭了连接
 
-                        continue;
+                        break;
                     }
 
                 }
