@@ -14,7 +14,7 @@ namespace Tests
         static PumpHelper()
         {
             // Every link, listener and server holds a pool thread while it blocks on its socket.
-            ThreadPool.SetMinThreads(64, 64);
+            ThreadPool.SetMinThreads(200, 200);
         }
 
         public static bool Until(Func<bool> condition, int timeoutMs = 5000)

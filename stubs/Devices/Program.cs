@@ -18,6 +18,9 @@ namespace Devices
                 case "source":
                     new SourceDevice(Arg(1, 1502), Arg(2, 1)).Start();
                     break;
+                case "controller":
+                    ControllerDevice.Listen(Arg(1, 20007));
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Devices.exe board|source|controller [port]");
                     return 1;
