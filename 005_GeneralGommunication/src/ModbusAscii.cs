@@ -301,14 +301,16 @@ namespace GeneralGommunication
             stopwatch_lastRecPack.Stop();
 
 
+            // Set before writing, so a reply arriving at once is not dropped.
+            IsInComm = true;
             serial.Write(p.sendBuf.ToArray());
             if (!serial.IsConnected)
             {
+                IsInComm = false;
                 Error = ErrorType.Disconnected;
                 ErrMsg = serial.ErrMsg;
                 return false;
             }
-            IsInComm = true;
             p.stopwatch.Start();
             int spanms = 300;  //每发送一组数据最大允许等待时间
             try

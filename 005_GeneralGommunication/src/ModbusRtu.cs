@@ -214,17 +214,19 @@ namespace GeneralGommunication
 
 
             //开始发送并等待应答
+            // Set before writing, so a reply arriving at once is not dropped.
+            IsInComm = true;
             serial.Write(p.sendBuf.ToArray());
             // The connection state is checked after Write, so a failed write is reported as
             // Disconnected.
             if (!serial.IsConnected)
             {
+                IsInComm = false;
                 Error = ErrorType.Disconnected;
                 ErrMsg = serial.ErrMsg;
                 return false;
             }
 
-            IsInComm = true;
             p.stopwatch.Start();
 
             try
