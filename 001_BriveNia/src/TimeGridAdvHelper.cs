@@ -201,6 +201,8 @@ namespace BriveNia
                 throw new Exception($"写错程序, posNo={posNo} 只能是 1或2");
 
             int count = (int)(this.NewestTime - keyTime).TotalMilliseconds;
+            // An overwritten late sample can move NewestTime before keyTime.
+            if (count < 0) count = 0;
             if (count > 150) count = 150;
             if (count > DataPool.Count - 1) count = DataPool.Count - 1;
             var dend = DataPool[DataPool.Count - 1];
