@@ -24,7 +24,7 @@ namespace Tests
         public ControllerTests()
         {
             int port = ModbusDevice.FreePort();
-            listen = ControllerDevice.Listen(port);
+            listen = Dev7EHost.Listen<ControllerDevice>(port, d => d.Step());
             client = new GComm_TcpClient { Addr = "127.0.0.1:" + port };
             var dispatcher = Dispatcher.CurrentDispatcher;
             core.SendMsgEvent += (s, buf) => { if (buf != null) client.Write(buf); };

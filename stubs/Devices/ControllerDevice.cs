@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 
 namespace Devices
 {
@@ -117,7 +116,7 @@ namespace Devices
         /// Every 10 ms: moves encoder 1 toward its target at a tenth of velocity V a second, then
         /// pushes a data packet.
         /// </summary>
-        void Step()
+        public void Step()
         {
             if (runStatus == 1)
             {
@@ -136,30 +135,6 @@ namespace Devices
             data.AddRange(BitConverter.GetBytes((ushort)(4095 - clock.ElapsedMilliseconds / 10 % 4096)));
             lastIn = In;
             AddTran(new COMMREQInServer_Transaction { commReq = dataPack, response = data.ToArray() });
-        }
-
-        /// <summary>
-        /// Serves each accepted connection with a controller of its own.
-        /// </summary>
-        public static GComm_TcpListen Listen(int port)
-        {
-            var listen = new GComm_TcpListen { Addr = "127.0.0.1:" + port };
-            listen.NewConnection += sock =>
-            {
-                var server = new GComm_TcpServer(sock);
-                var dev = new ControllerDevice();
-                dev.SendMsgEvent += s => server.Write(dev.GetSendMsg());
-                server.DataReceived += (s, buf) => { lock (dev) dev.RecMsg(buf); };
-                server.Start();
-                Timer timer = null;
-                timer = new Timer(_ =>
-                {
-                    if (!server.IsConnected) { timer?.Dispose(); return; }
-                    lock (dev) dev.Step();
-                }, null, 10, 10);
-            };
-            listen.Start();
-            return listen;
         }
     }
 }

@@ -18,8 +18,11 @@ namespace Devices
                 case "source":
                     new SourceDevice(Arg(1, 1502), Arg(2, 1)).Start();
                     break;
+                case "board":
+                    Dev7EHost.Listen<BoardDevice>(Arg(1, 20006), d => d.Step());
+                    break;
                 case "controller":
-                    ControllerDevice.Listen(Arg(1, 20007));
+                    Dev7EHost.Listen<ControllerDevice>(Arg(1, 20007), d => d.Step());
                     break;
                 default:
                     Console.Error.WriteLine("usage: Devices.exe board|source|controller [port]");
