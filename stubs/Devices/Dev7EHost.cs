@@ -21,12 +21,15 @@ namespace Devices
                 dev.SendMsgEvent += s => server.Write(dev.GetSendMsg());
                 server.DataReceived += (s, buf) => { lock (dev) dev.RecMsg(buf); };
                 server.Start();
-                Timer timer = null;
-                timer = new Timer(_ =>
+                // a thread of its own, so the pushes keep their pace when the pool is busy
+                new Thread(() =>
                 {
-                    if (!server.IsConnected) { timer?.Dispose(); return; }
-                    lock (dev) step(dev);
-                }, null, 10, 10);
+                    while (server.IsConnected)
+                    {
+                        Thread.Sleep(10);
+                        lock (dev) step(dev);
+                    }
+                }) { IsBackground = true }.Start();
             };
             listen.Start();
             return listen;

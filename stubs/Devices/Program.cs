@@ -12,6 +12,8 @@ namespace Devices
         static int Main(string[] args)
         {
             string kind = args.Length > 0 ? args[0] : "";
+            // every link and server holds a pool thread while it blocks on its socket
+            ThreadPool.SetMinThreads(32, 32);
             int Arg(int i, int def) => args.Length > i ? int.Parse(args[i]) : def;
             switch (kind)
             {
