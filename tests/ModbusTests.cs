@@ -58,6 +58,9 @@ namespace Tests
                 modbus.Init(client);
                 try
                 {
+                    // both ends of the link stay connected through more than a second of silence
+                    PumpHelper.For(1500);
+
                     Assert.True(modbus.Do_10(1, 0, new ushort[] { 10, 20 }), modbus.ErrMsg);
                     Assert.True(modbus.Do_03(1, 0, 2, out List<ushort> values), modbus.ErrMsg);
                     Assert.Equal(new ushort[] { 10, 20 }, values);

@@ -206,9 +206,9 @@ namespace GeneralGommunication
                 }
                 catch (SocketException e)
                 {
-                    // A timeout only means no data arrived. Any other socket error ends the
-                    // connection, and OnTask reconnects after 2 s.
-                    if (e.SocketErrorCode == SocketError.TimedOut)
+                    // A timeout (WouldBlock on Linux) only means no data arrived. Any other socket
+                    // error ends the connection, and OnTask reconnects after 2 s.
+                    if (e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.WouldBlock)
                     {
                         continue;
                     }

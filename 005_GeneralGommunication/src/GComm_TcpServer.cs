@@ -112,7 +112,7 @@ namespace GeneralGommunication
                 }
                 catch (SocketException e)
                 {
-                    if (e.SocketErrorCode == SocketError.TimedOut)
+                    if (e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.WouldBlock)
                     {
                         continue;
                     }

@@ -224,7 +224,7 @@ namespace ZennoVia
                 }
                 catch (SocketException ex)
                 {
-                    if (ex.SocketErrorCode == SocketError.TimedOut)
+                    if (ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.WouldBlock)
                     {   //阻塞模式下，超时，说明网络通畅，对方无数据
 
                         continue;
