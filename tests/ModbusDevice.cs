@@ -17,7 +17,7 @@ namespace Tests
         public HashSet<int> Answers = new HashSet<int> { 1 };
         public readonly string Addr;
         GComm_TcpListen listen;
-        List<GComm_TcpServer> servers = new List<GComm_TcpServer>();
+        public readonly List<GComm_TcpServer> Servers = new List<GComm_TcpServer>();
 
         public ModbusDevice(Func<IModbusServer> newSlave)
         {
@@ -28,7 +28,7 @@ namespace Tests
                 var server = new GComm_TcpServer(sock);
                 newSlave().Init(Access(false), Access(true), buf => server.Write(buf), out var recMsg);
                 server.DataReceived += (s, buf) => recMsg(buf);
-                lock (servers) servers.Add(server);
+                lock (Servers) Servers.Add(server);
                 server.Start();
             };
             listen.Start();
@@ -62,7 +62,7 @@ namespace Tests
         public void Dispose()
         {
             listen.Stop();
-            lock (servers) servers.ForEach(s => s.Stop());
+            lock (Servers) Servers.ForEach(s => s.Stop());
         }
     }
 }

@@ -43,6 +43,10 @@ namespace Tests
                     Assert.Equal(ErrorType.TimeOut, modbus.Error);
                     Assert.True(modbus.IsError);
                     Assert.Null(values);
+
+                    // the master notices the device closing the link
+                    device.Dispose();
+                    Assert.True(PumpHelper.Until(() => !client.IsConnected && !modbus.IsCommConnected));
                 }
                 finally { client.Stop(); }
             }
@@ -68,6 +72,10 @@ namespace Tests
                     Assert.Equal(21, device.Regs[1]);
                     Assert.False(modbus.Do_03(2, 0, 1, out values));
                     Assert.Equal(ErrorType.TimeOut, modbus.Error);
+
+                    // the device side notices the master closing the link
+                    client.Stop();
+                    Assert.True(PumpHelper.Until(() => device.Servers.All(server => !server.IsConnected)));
                 }
                 finally { client.Stop(); }
             }
