@@ -35,7 +35,7 @@ namespace Example
         static void HighVoltageSource(string addr)
         {
             Console.WriteLine($"== high-voltage source at {addr}");
-            var connector = new ModbusAsciiAsyncConnector("example_modbusAscii.json");
+            var connector = new ModbusAsciiAsyncConnector();
             connector.Init();
             connector.Connect(addr);
             Wait(() => connector.IsConnected, "the source did not connect");
