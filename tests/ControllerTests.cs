@@ -71,6 +71,7 @@ namespace Tests
             Assert.Equal(MOTORTYPE.VF0, Call(cb => core.GetSysParam_MotorType(cb, null)));
             Call(cb => core.SetSysParam_Zero(-2, cb, null));
             Assert.Equal((short)-2, Call(cb => core.GetSysParam_Zero(cb, null)));
+            Assert.IsType<uint>(Call(cb => core.GetSysTick(cb, null)));
             Assert.Equal(0, core.ErrCnt);
             Assert.True(core.IsConnected);
         }

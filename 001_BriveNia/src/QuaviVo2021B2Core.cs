@@ -1041,7 +1041,7 @@ namespace BriveNia
                 {
                     Prefix = COMMREQ.ToPrefix("ST"),
                     ResponseLen = 4,
-                    ParseFuncPack = (b, i) => BitConverter.ToInt32(b, i)
+                    ParseFuncPack = (b, i) => BitConverter.ToUInt32(b, i)
                 };
 
             var tran = new COMMREQ_Transaction() { commReq = COMMREQ_ST };

@@ -63,14 +63,14 @@ namespace BriveNia
         {
             int maxDelay = Math.Max(ad1Lag, ad2Lag);
             if (maxDelay == 0) return true;
-            // Only rows before this index are rewritten; index l itself is kept as it was.
+            // Rows up to and including this index are rewritten; row l reads the last row.
             int l = dataPool.Count() - 1 - maxDelay;
             if (l < 0) return false;
 
             int rmv_end = maxDelay;
             // Walking forward is required: row j reads rows j+lag, which are later and not yet
             // overwritten.
-            for (int i = 0; i < l; i++)
+            for (int i = 0; i <= l; i++)
             {
                 int j = i;
                 int j_1 = j + ad1Lag;
@@ -105,9 +105,11 @@ namespace BriveNia
             if (posNo != 1 && posNo != 2) throw new Exception($"写错程序 GetSpeed posNo={posNo} 只能是1 或 2");
             int bi = dataPool.Count() - (int)(newestTime - begin).TotalMilliseconds;
             int ei = dataPool.Count() - (int)(newestTime - end).TotalMilliseconds;
-            // Only the lower bound of bi and the upper bound of ei are clamped; equal indices
-            // divide by zero and give infinity or NaN.
+            // Both indices are clamped to the pool; equal indices divide by zero and give
+            // infinity or NaN.
             if (bi < 0) bi = 0;
+            if (bi > dataPool.Count() - 1) bi = dataPool.Count() - 1;
+            if (ei < 0) ei = 0;
             if (ei > dataPool.Count() - 1) ei = dataPool.Count() - 1;
             var d1 = dataPool[bi];
             var d2 = dataPool[ei];
