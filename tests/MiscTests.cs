@@ -36,6 +36,7 @@ namespace Tests
             Assert.Equal(1502, ep.Port);
             Assert.Equal(20006, "127.0.0.1".ToIPEndPoint().Port);
             Assert.Null("127.0.0.1:abc".ToIPEndPoint());
+            Assert.Null("127.0.0.1:70000".ToIPEndPoint());
             Assert.Null("".ToIPEndPoint());
         }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 
 namespace Misc
 {
@@ -32,13 +34,10 @@ namespace Misc
                 {
                     try
                     {
-                        // A name that resolves to exactly one address uses it; a name that
-                        // resolves to zero or several addresses falls back to loopback.
+                        // A name uses its first IPv4 address, the family the links' sockets
+                        // use, else its first address; a name with no address gives null.
                         IPAddress[] ips = Dns.GetHostEntry(t[0]).AddressList;
-                        if (ips.Length == 1)
-                            ip = ips[0];
-                        else
-                            ip = IPAddress.Parse("127.0.0.1");
+                        ip = ips.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? ips[0];
                     }
                     catch
                     {
@@ -54,9 +53,9 @@ namespace Misc
                 int port;
                 try
                 {
-                    // int.Parse allows values outside 0 to 65535, and the IPEndPoint constructor
-                    // then throws outside this try.
-                    port = int.Parse(t[1]);
+                    // ushort.Parse refuses values outside 0 to 65535, which IPEndPoint would
+                    // throw on.
+                    port = ushort.Parse(t[1]);
                 }
                 catch
                 {
@@ -73,10 +72,7 @@ namespace Misc
                     try
                     {
                         IPAddress[] ips = Dns.GetHostEntry(t[0]).AddressList;
-                        if (ips.Length == 1)
-                            ip = ips[0];
-                        else
-                            ip = IPAddress.Parse("127.0.0.1");
+                        ip = ips.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? ips[0];
                     }
                     catch
                     {
