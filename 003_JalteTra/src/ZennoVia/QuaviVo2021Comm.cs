@@ -89,12 +89,12 @@ namespace ZennoVia
         private bool isConnected;
         private Socket sock;
         private CancellationTokenSource cancellation;
-        private CancellationTokenSource cancellation_waitforSend;
+        private AutoResetEvent sendSignal = new AutoResetEvent(false);
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// Outgoing bytes waiting to be written. SendMsg appends to this list and SendTask drains
-        /// it.
+        /// it, each under a lock on the list.
         /// </summary>
         List<byte> sendBuf = new List<byte>();
 
@@ -134,7 +134,8 @@ namespace ZennoVia
 
         /// <summary>
         /// Each connection starts with an empty send buffer and its own SendTask. ReceiveTask
-        /// blocks until the link drops, then the loop pauses 2 s before reconnecting.
+        /// blocks until the link drops, then SendTask is woken so it ends, and the loop pauses 2 s
+        /// before reconnecting.
         /// </summary>
         private void OnTask()
         {
@@ -144,9 +145,10 @@ namespace ZennoVia
 
                 if (IsConnected)
                 {
-                    sendBuf.Clear();
+                    lock (sendBuf) sendBuf.Clear();
                     Task.Factory.StartNew(SendTask, cancellation.Token);
                     ReceiveTask();
+                    sendSignal.Set();
                 }
 
                 try
@@ -208,7 +210,8 @@ namespace ZennoVia
             // buffer can be reused.
             Byte[] recv = new byte[65536];
 
-            while (!cancellation.IsCancellationRequested)
+            // A failed send clears IsConnected, which also ends this loop.
+            while (!cancellation.IsCancellationRequested && IsConnected)
             {
                 int recvLen;
 
@@ -235,7 +238,7 @@ namespace ZennoVia
                         IsConnected = false;
 
 
-                        return;
+                        break;
                     }
                     else
                     {//网络异常，跳出
@@ -261,12 +264,12 @@ namespace ZennoVia
         /// <summary>
         /// Writes the queued bytes and removes only the count that Send reports. After a partial
         /// send, the rest stays at the head of the buffer. It then waits without limit until
-        /// SendMsg cancels cancellation_waitforSend. A new token source is made on each round
-        /// because a cancelled one stays cancelled.
+        /// SendMsg or the end of the connection sets sendSignal; a signal set before the wait is
+        /// kept, so none is lost. It ends with the connection.
         /// </summary>
         private void SendTask()
         {
-            while (!cancellation.IsCancellationRequested)
+            while (!cancellation.IsCancellationRequested && IsConnected)
             {
                 while (sendBuf.Count > 0)
                 {
@@ -274,7 +277,9 @@ namespace ZennoVia
 
                     try
                     {
-                        sendCnt = sock.Send(sendBuf.ToArray());
+                        byte[] data;
+                        lock (sendBuf) data = sendBuf.ToArray();
+                        sendCnt = sock.Send(data);
                     }
                     catch (Exception)
                     {
@@ -284,7 +289,7 @@ namespace ZennoVia
 
                     // A send that reports zero bytes is treated as a lost connection.
                     if (sendCnt > 0)
-                        sendBuf.RemoveRange(0, sendCnt);
+                        lock (sendBuf) sendBuf.RemoveRange(0, sendCnt);
                     else
                     {
                         IsConnected = false;
@@ -294,29 +299,23 @@ namespace ZennoVia
                 }
 
 
-                cancellation_waitforSend = new CancellationTokenSource();
-                try
-                {
-                    Task.Delay(-1, cancellation_waitforSend.Token).Wait();//延时永久
-                }
-                catch (Exception)
-                { }
+                sendSignal.WaitOne();//延时永久
             }
 
         }
 
         /// <summary>
         /// Messages are dropped while not connected. Otherwise the bytes are queued and SendTask is
-        /// woken by cancelling its wait token.
+        /// woken through sendSignal.
         /// </summary>
         public void SendMsg(byte[] msg)
         {
             if (!IsConnected)
                 return;
 
-            sendBuf.AddRange(msg);
+            lock (sendBuf) sendBuf.AddRange(msg);
 
-            cancellation_waitforSend.Cancel();
+            sendSignal.Set();
 
 
         }

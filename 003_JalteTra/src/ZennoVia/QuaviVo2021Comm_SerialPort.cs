@@ -84,6 +84,7 @@ namespace ZennoVia
         private bool isRunning;
         private SerialPort sp;
         private CancellationTokenSource cancellation;
+        private Task task;
         private CancellationTokenSource cancellation_waitforSend;
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -181,7 +182,8 @@ namespace ZennoVia
         /// <summary>
         /// Data arrives through the port's DataReceived event, not in this loop. The loop only
         /// keeps the handler attached while connected and checks IsConnected once a second. The
-        /// handler is detached before returning so the next connection does not attach it twice.
+        /// handler is detached before returning so the next connection does not attach it twice,
+        /// and the port is closed so the next connection can set its name and open it again.
         /// </summary>
         private void ReceiveTask()
         {
@@ -202,6 +204,7 @@ namespace ZennoVia
                 }
             }
             sp.DataReceived -= Sp_DataReceived;
+            sp.Close();
         }
 
 
@@ -219,23 +222,34 @@ namespace ZennoVia
 
             IsRunning = true;
 
+            // After a quick Stop and Start the old worker may still be running, and it reads
+            // cancellation to see it was cancelled, so it is waited for before that is replaced.
+            try { task?.Wait(); } catch (AggregateException) { }
             sp.PortName = Addr;
             cancellation = new CancellationTokenSource();
-            Task.Factory.StartNew(OnTask, cancellation.Token);
+            task = Task.Factory.StartNew(OnTask, cancellation.Token);
         }
 
         /// <summary>
         /// Reads whatever is buffered at this moment. Chunks are not aligned to frames; the
-        /// receiver reassembles them.
+        /// receiver reassembles them. A port closed or lost meanwhile ends the read quietly.
         /// </summary>
         private void Sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            var bufSize = sp.BytesToRead;
-            if (bufSize <= 0)
-                return;
+            byte[] recBuf;
+            try
+            {
+                var bufSize = sp.BytesToRead;
+                if (bufSize <= 0)
+                    return;
 
-            byte[] recBuf = new byte[bufSize];
-            sp.Read(recBuf, 0, bufSize);
+                recBuf = new byte[bufSize];
+                sp.Read(recBuf, 0, bufSize);
+            }
+            catch (Exception)
+            {
+                return;
+            }
 
             RecMsg?.Invoke(recBuf);
         }

@@ -290,8 +290,6 @@ namespace ZennoVia
 
         List<byte> currPack = new List<byte>();
 
-        Stopwatch stopwatch = new Stopwatch();
-
         string filePath = "quavivo2021.json";
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -348,7 +346,7 @@ namespace ZennoVia
         /// </summary>
         private void Comm_RecMsg(byte[] recBuf)
         {
-            recCnt += recBuf.Count();
+            Interlocked.Add(ref recCnt, recBuf.Count());
 
             Parse(recBuf);
         }
@@ -388,7 +386,9 @@ namespace ZennoVia
             // Counters are reset so the first speed sample covers only this run.
             packCnt = 0;
             recCnt = 0;
-            Task.Factory.StartNew(MeasureTask, cancellationTokenSource.Token);
+            // Each measure loop gets its own token, so an old loop still in its delay ends.
+            var token = cancellationTokenSource.Token;
+            Task.Factory.StartNew(() => MeasureTask(token), token);
         }
 
         public void Stop()
@@ -400,23 +400,21 @@ namespace ZennoVia
 
         /// <summary>
         /// About every 100 ms, checks whether more than 1 s has passed. If so, it publishes
-        /// per-second rates and restarts the stopwatch. Example: 46080 bytes over 1.2 s gives
-        /// CommSpeed 38400.
+        /// per-second rates and restarts its own stopwatch. Example: 46080 bytes over 1.2 s gives
+        /// CommSpeed 38400. The counters are read and zeroed at once, so no count from the
+        /// receive thread is lost.
         /// </summary>
-        private async void MeasureTask()
+        private async void MeasureTask(CancellationToken token)
         {
-            stopwatch.Start();
+            Stopwatch stopwatch = Stopwatch.StartNew();
 
-            while (!cancellationTokenSource.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
 
                 if (stopwatch.Elapsed > TimeSpan.FromSeconds(1.0))
                 {
-                    this.CommSpeed = recCnt / stopwatch.Elapsed.TotalSeconds;
-                    this.PackSpeed = packCnt / stopwatch.Elapsed.TotalSeconds;
-
-                    recCnt = 0;
-                    packCnt = 0;
+                    this.CommSpeed = Interlocked.Exchange(ref recCnt, 0) / stopwatch.Elapsed.TotalSeconds;
+                    this.PackSpeed = Interlocked.Exchange(ref packCnt, 0) / stopwatch.Elapsed.TotalSeconds;
 
                     stopwatch.Restart();
                 }
@@ -447,7 +445,7 @@ namespace ZennoVia
 
                         currPack.Clear();
 
-                        packCnt++;
+                        Interlocked.Increment(ref packCnt);
                     }
                 }
                 currPack.Add(recBuf[i]);

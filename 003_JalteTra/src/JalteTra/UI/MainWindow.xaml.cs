@@ -59,13 +59,14 @@ namespace JalteTra.UI
 
         /// <summary>
         /// Reads the selected hex bytes in the reply as a number. Only 1, 2 or 4 bytes give a
-        /// value; any other count sets DecTran to null.
+        /// value; any other count, or an empty selection, sets DecTran to null.
         /// </summary>
         private void TextBox_SelectionChanged(object sender, RoutedEventArgs e)
         {
             var selText = inputSelectedReply.SelectedText;
             if (String.IsNullOrWhiteSpace(selText))
             {
+                this.viewModel.DecTran = null;
                 return;
             }
             var strs = selText.Split(' ');

@@ -478,7 +478,7 @@ namespace JalteTra.UI
                 t = $"{e.Time} PC->AD盒 {HexAndStr.Hex2Str3(e.Pack)}";
                 FuncMsgList.Add(t);
 
-                if (FuncMsgList.Count > 20)
+                while (FuncMsgList.Count > 20)
                     FuncMsgList.RemoveAt(0);
 
                 // t now holds the second of the two lines just added, so the view scrolls to the
@@ -500,7 +500,7 @@ namespace JalteTra.UI
                 t = $"{e.Time} AD盒->PC {HexAndStr.Hex2Str3(e.Pack)}";
                 FuncMsgList.Add(t);
 
-                if (FuncMsgList.Count > 20)
+                while (FuncMsgList.Count > 20)
                     FuncMsgList.RemoveAt(0);
 
                 lbFuncMsg.ScrollIntoView(t);
