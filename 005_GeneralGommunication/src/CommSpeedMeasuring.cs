@@ -16,7 +16,6 @@ namespace GeneralGommunication
 
         int packCnt = 0;
         int recCnt = 0;
-        Stopwatch stopwatch = new Stopwatch();
 
         public bool IsMeasuring { get; private set; } = false;
         public int CommSpeed { get; private set; } = 0;
@@ -36,7 +35,10 @@ namespace GeneralGommunication
 
             cancellationTokenSource = new CancellationTokenSource();
 
-            Task.Factory.StartNew(this.MeasureTask, cancellationTokenSource.Token);
+            // Each task gets its own token, so a task still in its delay after a quick stop and
+            // start ends instead of reading the new one.
+            var token = cancellationTokenSource.Token;
+            Task.Factory.StartNew(() => this.MeasureTask(token), token);
 
         }
 
@@ -47,11 +49,12 @@ namespace GeneralGommunication
             IsMeasuring = false;
         }
 
-        void MeasureTask()
+        void MeasureTask(CancellationToken token)
         {
-            stopwatch.Start();
+            // Each run times its windows from zero on a stopwatch of its own.
+            Stopwatch stopwatch = Stopwatch.StartNew();
 
-            while (!cancellationTokenSource.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 // The window is one second plus up to one 100 ms poll, so counts are divided by
                 // the measured seconds; 1200 bytes over 1.1 s gives CommSpeed 1090.

@@ -176,12 +176,21 @@ namespace GeneralGommunication
 
         /// <summary>
         /// The action runs synchronously and every AddTran made inside it joins the batch; if it
-        /// adds none, AddMultiTransAsync throws.
+        /// adds none, AddMultiTransAsync throws. A batch that throws is dropped, so later requests
+        /// are sent as usual.
         /// </summary>
         public void BuildMultiTrans(Action action, CallBackHandler asyncDelegate, object asyncContext)
         {
             BuildMultiTransAsync();
-            action();
+            try
+            {
+                action();
+            }
+            catch
+            {
+                transactionMulti = null;
+                throw;
+            }
             AddMultiTransAsync(asyncDelegate, asyncContext);
         }
 
@@ -189,6 +198,7 @@ namespace GeneralGommunication
         {
             if (transactionMulti.transactions.Count == 0)
             {
+                transactionMulti = null;
                 throw new Exception("MultiTrans 为空");
             }
             transactionMulti.asyncDelegate = asyncDelegate;

@@ -189,6 +189,9 @@ namespace GeneralGommunication
         protected bool IsMatch(COMMREQInServer commreq, byte[] datas)
         {
             int prefixIndex = this.PrefixIndex;
+            // A frame too short to hold the prefix does not match.
+            if (datas.Length < prefixIndex + commreq.Prefix.Length)
+                return false;
             // 如果有帧头
             // 比较对应的帧头
             for (int i = 0; i < commreq.Prefix.Length; i++)

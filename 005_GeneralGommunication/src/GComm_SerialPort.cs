@@ -65,6 +65,7 @@ namespace GeneralGommunication
         }
 
         System.Threading.CancellationTokenSource cancellation;
+        Task task;
         void OnTask()
         {
             while (cancellation.IsCancellationRequested == false)
@@ -123,8 +124,9 @@ namespace GeneralGommunication
 
         void ReceiveTask()
         {
-            // Bytes arrive through the SerialPort event, not this loop. The handler is removed on
-            // exit, so reconnect cycles never attach it twice.
+            // Bytes arrive through the SerialPort event, not this loop. The handler is removed and
+            // the port closed on exit, so reconnect cycles never attach it twice and can set
+            // PortName again.
             sp.DataReceived += Sp_DataReceived;
 
             while (cancellation.IsCancellationRequested == false)
@@ -145,6 +147,7 @@ namespace GeneralGommunication
             }
 
             sp.DataReceived -= Sp_DataReceived;
+            sp.Close();
         }
 
         public void Start()
@@ -154,22 +157,35 @@ namespace GeneralGommunication
 
             IsRunning = true;
 
+            // After a quick Stop and Start the old worker may still be running, and it reads
+            // cancellation to see it was cancelled, so it is waited for before that is replaced.
+            try { task?.Wait(); } catch (AggregateException) { }
             sp.PortName = Addr;
 
             cancellation = new System.Threading.CancellationTokenSource();
-            Task.Factory.StartNew(OnTask, cancellation.Token);
+            task = Task.Factory.StartNew(OnTask, cancellation.Token);
 
         }
 
         private void Sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // The event can fire with nothing waiting to be read.
-            var n = sp.BytesToRead;
-            if (n <= 0)
-                return;
+            // The event can fire with nothing waiting to be read. A port closed or lost meanwhile
+            // ends the read quietly.
+            int n;
+            byte[] buf;
+            try
+            {
+                n = sp.BytesToRead;
+                if (n <= 0)
+                    return;
 
-            var buf = new byte[n];
-            var len = sp.Read(buf, 0, n);
+                buf = new byte[n];
+                var len = sp.Read(buf, 0, n);
+            }
+            catch (Exception)
+            {
+                return;
+            }
             logger?.Debug($"serial R len={n}");
 
             DataReceived?.Invoke(this, buf);

@@ -191,7 +191,8 @@ namespace GeneralGommunication
         {
             // Sized once per connection from the socket's receive buffer.
             var buf = new byte[sock.ReceiveBufferSize];
-            while (cts_readTask.IsCancellationRequested == false)
+            // A failed Write clears IsConnected, which also ends this loop.
+            while (cts_readTask.IsCancellationRequested == false && IsConnected)
             {
 
                 int len = 0;

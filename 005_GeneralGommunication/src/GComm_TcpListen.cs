@@ -20,20 +20,28 @@ namespace GeneralGommunication {
         public event Action<Socket> NewConnection;
 
         /// <summary>
-        /// Only one accept loop runs at a time; this returns at once while IsRunning is true.
+        /// Only one accept loop runs at a time; this returns at once while IsRunning is true. The
+        /// socket is bound here, so a port in use or a bad address throws to the caller and
+        /// leaves nothing open, and IsRunning is set before this returns.
         /// </summary>
         public void Start() {
             if (IsRunning) return;
             cts = new CancellationTokenSource();
-            Task.Factory.StartNew(() => {
-                IsRunning = true;
-                fd_listen = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            fd_listen = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            try {
                 fd_listen.Bind(LocalEp);
                 // Up to 5 pending connections may queue before Accept takes them.
                 fd_listen.Listen(5);
-                fd_listen.ReceiveTimeout = 1000;
-                fd_listen.SendTimeout = 1000;
-                fd_listen.Blocking = true;
+            }
+            catch {
+                fd_listen.Close();
+                throw;
+            }
+            fd_listen.ReceiveTimeout = 1000;
+            fd_listen.SendTimeout = 1000;
+            fd_listen.Blocking = true;
+            IsRunning = true;
+            Task.Factory.StartNew(() => {
                 while (true) {
                     if (cts.IsCancellationRequested) break;
                     Socket cltSoct;
@@ -49,8 +57,11 @@ namespace GeneralGommunication {
                     catch (Exception) {
                         break;
                     }
-                    // Each accepted socket passes to the subscribers; this loop never closes it.
-                    NewConnection(cltSoct);
+                    // Each accepted socket passes to the subscribers; with none it is closed.
+                    if (NewConnection != null)
+                        NewConnection(cltSoct);
+                    else
+                        cltSoct.Close();
                 }
                 fd_listen.Close();
                 IsRunning = false;

@@ -204,6 +204,8 @@ namespace GeneralGommunication
                 catch (Exception)
                 {
                 }
+                // Disposing unregisters the linked source from cts_sendTask's token.
+                cts_sendDelayTask.Dispose();
 
 
                 lock (sendBuf)
