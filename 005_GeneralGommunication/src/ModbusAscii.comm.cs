@@ -20,7 +20,7 @@ namespace GeneralGommunication
 
         /// <summary>
         /// Bytes of the current reply gathered across RecMsg calls. Cleared once a frame is
-        /// accepted or rejected.
+        /// accepted or rejected, before a resend and on ResetMsg.
         /// </summary>
         List<byte> currPack = new List<byte>();
         public int ErrCnt { get; protected set; }
@@ -131,6 +131,8 @@ namespace GeneralGommunication
             {
                 if (currTran == null) return;
 
+                // Part of a reply that timed out must not prefix the answer to the resend.
+                currPack.Clear();
                 retryCnt++;
                 // Worked number: first send, timeout gives retryCnt=1 and a resend, then 2 and a
                 // resend, then 3 and it gives up. That is three sends in total.
@@ -329,6 +331,7 @@ namespace GeneralGommunication
             {
                 Transactions.Clear();
                 currTran = null;
+                currPack.Clear();
             }
 
             retryCnt = 0;
@@ -375,7 +378,6 @@ namespace GeneralGommunication
                 string debugMsg2 = ProtocolModbusCommon.ToString_Bytes2Ascii(recBuf);
                 logger.Debug($"rec {currTran.deviceNo:00} {currTran.desription} | {debugMsg}| {debugMsg2}");
             }
-            ErrCnt++;
         }
         void AckErrNoRec(string errMsg)
         {
@@ -402,7 +404,6 @@ namespace GeneralGommunication
                 string debugMsg2 = ProtocolModbusCommon.ToString_Bytes2Hex(currTran.funcData);
                 logger.Debug($"ACK {currTran.deviceNo:00} {currTran.desription} {debugMsg} | {debugMsg2}");
             }
-            ErrCnt++;
         }
         #endregion
 
@@ -476,7 +477,7 @@ namespace GeneralGommunication
                     // exception reply, is treated as an error and resent.
                     if (buf[1] != currTran.func)
                     {
-                        AckErr($"错误码:{currPack[1]} 异常码:{currPack[2]}");
+                        AckErr($"错误码:{buf[1]:X2} 异常码:{buf[2]:X2}");
                         isError = true;
                         return true;
                     }

@@ -57,6 +57,10 @@ namespace GeneralGommunication
         Stopwatch stopwatch_maxElapsed = new Stopwatch();
         TimeSpan maxElapsed;
         Pack_Proto currProto;
+        /// <summary>
+        /// 1 from the moment a request claims the line until its exchange ends.
+        /// </summary>
+        int claimed;
         public ModbusAscii()
         {
         }
@@ -136,6 +140,7 @@ namespace GeneralGommunication
                 //多次回车，尝试获取完整的一包数据
                 if (Modbus_Rec(currIndex + i))
                 {
+                    RXDs = proto.recBuf.ToArray();
                     proto.recBuf.Clear();
                     return;
                 }
@@ -194,8 +199,15 @@ namespace GeneralGommunication
 
                 // Decode the characters between ':' and CR LF. A 15-character reply gives 12
                 // characters, so 6 bytes, the last of which is the received LRC. A non-hex
-                // character here makes int.Parse throw instead of giving null.
+                // character gives null.
                 byte[] ascii2Bin = Ascii2Hex(proto.recBuf, 1, proto.expRecBytes - 3);
+                if (ascii2Bin == null)
+                {
+                    proto.error = ErrorType.Unknown;
+                    proto.errMsg = $"指令码:{proto.func:X2} 数据错";
+                    proto.cancellationTokenSource.Cancel();
+                    return true;
+                }
                 proto.recBuf.Clear();
                 proto.recBuf.AddRange(ascii2Bin);
 
@@ -239,15 +251,15 @@ namespace GeneralGommunication
         }
         byte[] Ascii2Hex(IEnumerable<byte> ascii, int index, int len)
         {
-            // Two characters make one byte, so an odd length gives null.
+            // Two characters make one byte, so an odd length gives null, and so does a pair that
+            // is not hex.
             if (len % 2 != 0) return null;
             List<byte> bin = new List<byte>();
             for (int i = 0; i < len / 2; i++)
             {
-                string ss = "";
-                ss = Encoding.ASCII.GetString(new byte[] { ascii.ElementAt(index + i * 2), ascii.ElementAt(index + i * 2 + 1) });
-                var v = (byte)int.Parse(ss, System.Globalization.NumberStyles.HexNumber);
-                bin.Add(v);
+                var v = Ascii2Hex(ascii, index + i * 2);
+                if (v == null) return null;
+                bin.Add(v.Value);
             }
             return bin.ToArray();
         }
@@ -268,6 +280,14 @@ namespace GeneralGommunication
 
         bool SendAndWaitForReponse(Pack_Proto p)
         {
+            // Claimed at once, before currProto is replaced: of two callers that both passed the
+            // IsInComm check, only one goes on and the other gets Busy.
+            if (Interlocked.CompareExchange(ref claimed, 1, 0) != 0)
+            {
+                Error = ErrorType.Busy;
+                ErrMsg = "线路忙";
+                return false;
+            }
             // Set before writing so the receive handler appends to this request's buffer.
             currProto = p;
 
@@ -307,6 +327,7 @@ namespace GeneralGommunication
             if (!serial.IsConnected)
             {
                 IsInComm = false;
+                claimed = 0;
                 Error = ErrorType.Disconnected;
                 ErrMsg = serial.ErrMsg;
                 return false;
@@ -325,11 +346,13 @@ namespace GeneralGommunication
             }
             p.stopwatch.Stop();
             IsInComm = false;
-            RXDs = p.recBuf.ToArray();
+            claimed = 0;
             // Modbus_Rec sets error on every path that cancels, so an error still Idle means no
-            // complete reply arrived within the wait.
+            // complete reply arrived within the wait. The receive handler took RXDs for an ended
+            // exchange; here it keeps whatever part arrived.
             if (p.error == ErrorType.Idle)
             {
+                RXDs = p.recBuf.ToArray();
                 //等待响应超时
                 Error = ErrorType.TimeOut;
                 ErrMsg = "通讯超时";
@@ -416,7 +439,9 @@ namespace GeneralGommunication
                 ErrMsg = "线路忙";
                 return false;
             }
-            int expRecBytes = 6;
+            // The reply is address, function, two address bytes, two value or count bytes and LRC:
+            // 7 bytes, so 17 characters.
+            int expRecBytes = 8;
             expRecBytes--;
             expRecBytes *= 2;
             expRecBytes += 3;
@@ -467,7 +492,9 @@ namespace GeneralGommunication
                 ErrMsg = "线路忙";
                 return false;
             }
-            int expRecBytes = 6;
+            // The reply is address, function, two address bytes, two value or count bytes and LRC:
+            // 7 bytes, so 17 characters.
+            int expRecBytes = 8;
             expRecBytes--;
             expRecBytes *= 2;
             expRecBytes += 3;

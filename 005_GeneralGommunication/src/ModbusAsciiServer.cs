@@ -207,7 +207,8 @@ namespace GeneralGommunication
             {
                 if (DateTime.Now - lastRecMsgTime > TimeSpan.FromSeconds(1))
                 {
-                    recBuf.Clear();
+                    // The scan index is reset too, so the new frame is scanned from its start.
+                    ClearRecMsg();
                 }
             }
             lastRecMsgTime = DateTime.Now;
@@ -327,7 +328,7 @@ namespace GeneralGommunication
             byte calLrc = ProtocolModbusCommon.LRC8(lst, 0, lst.Count());
             if (lrc != calLrc)
             {
-                Modbus_DefaultCallback(lst, 0, MB_ERR_LRC);
+                // A frame with a bad LRC gets no reply, as its bytes cannot be trusted.
                 return;
             }
 

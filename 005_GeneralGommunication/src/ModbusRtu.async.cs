@@ -66,7 +66,8 @@ namespace GeneralGommunication
             // One-shot reply timeout of 500 ms, started by GetSendMsg for each request sent.
             timerTimeOut.Interval = 500;
             timerTimeOut.AutoReset = false;
-            timerTimeOut.Elapsed += TimerTimeOut_Elapsed;
+            // Both timers fire on pool threads, so they take the same lock as the callers.
+            timerTimeOut.Elapsed += (s, e) => { lock (Transactions) TimerTimeOut_Elapsed(s, e); };
         }
         #endregion
 
@@ -96,7 +97,7 @@ namespace GeneralGommunication
         //3d5t延时完成事件
         void Timer3d5t_Elapsed(object sender, ElapsedEventArgs e)
         {
-            ParsePack();//解析数据
+            lock (Transactions) ParsePack();//解析数据
         }
 
         /// <summary>
@@ -153,7 +154,7 @@ namespace GeneralGommunication
             timer3d5t.Stop();
 
             csm.IncRec(recBuf.Count());
-            currPack.AddRange(recBuf);
+            lock (Transactions) currPack.AddRange(recBuf);
             if (logger.IsDebugEnabled)
             {
                 String txt = ProtocolModbusCommon.ToString_Bytes2Hex(recBuf);
@@ -195,9 +196,12 @@ namespace GeneralGommunication
         //清除所有发送与接收状态为初始化状态
         public void ResetMsg()
         {
-            Transactions.Clear();
-            currTran = null;
-            retryCnt = 0;
+            lock (Transactions)
+            {
+                Transactions.Clear();
+                currTran = null;
+                retryCnt = 0;
+            }
             timer3d5t.Stop();
             timerTimeOut.Stop();
             csm.Reset();
@@ -268,6 +272,8 @@ namespace GeneralGommunication
                     currTran.funcData.AddRange(currPack.Skip(2).Take(currTran.expRecBytes - 4));
                     csm.IncPack(1);
                     currPack.Clear();
+                    // A good reply ends the retries of this request.
+                    retryCnt = 0;
                     // The first valid reply from a device marks it connected.
                     if (!deviceConnected.Contains(currTran.deviceNo))
                     {
@@ -331,13 +337,17 @@ namespace GeneralGommunication
         #region Transaction
         public void AddTran(Modbus_Transaction tran)
         {
-            Transactions.Add(tran);
-            // Sends right away only when idle; otherwise the request waits until the current one
-            // ends.
-            if (currTran == null)
+            // Callers and the timer threads share the queue and currTran under this lock.
+            lock (Transactions)
             {
-                byte[] sendBuffer = GetSendMsg();
-                SendMsgEvent?.Invoke(this, sendBuffer);
+                Transactions.Add(tran);
+                // Sends right away only when idle; otherwise the request waits until the current
+                // one ends.
+                if (currTran == null)
+                {
+                    byte[] sendBuffer = GetSendMsg();
+                    SendMsgEvent?.Invoke(this, sendBuffer);
+                }
             }
         }
 

@@ -180,10 +180,22 @@ namespace GeneralGommunication
 
         TimeSpan maxElapsed;
         Pack_Proto currProto;
+        /// <summary>
+        /// 1 from the moment a request claims the line until its exchange ends.
+        /// </summary>
+        int claimed;
 
 
         bool SendAndWaitForReponse(Pack_Proto p)
         {
+            // Claimed at once, before currProto is replaced: of two callers that both passed the
+            // IsInComm check, only one goes on and the other gets Busy.
+            if (Interlocked.CompareExchange(ref claimed, 1, 0) != 0)
+            {
+                Error = ErrorType.Busy;
+                ErrMsg = "线路忙";
+                return false;
+            }
             currProto = p;
 
             //发送           
@@ -222,6 +234,7 @@ namespace GeneralGommunication
             if (!serial.IsConnected)
             {
                 IsInComm = false;
+                claimed = 0;
                 Error = ErrorType.Disconnected;
                 ErrMsg = serial.ErrMsg;
                 return false;
@@ -243,6 +256,7 @@ namespace GeneralGommunication
 
             p.stopwatch.Stop();
             IsInComm = false;
+            claimed = 0;
 
 
             RXDs = p.recBuf.ToArray();
@@ -351,7 +365,8 @@ namespace GeneralGommunication
                 device_no = device_no,
                 addr = addr,
                 func = 0x05,
-                expRecBytes = 6
+                // The reply echoes the request: address, function, address, value and CRC.
+                expRecBytes = 8
             };
 
             p.funcData.AddRange(ProtocolModbusCommon.GetBytes_Big_endian((ushort)addr));
@@ -400,7 +415,8 @@ namespace GeneralGommunication
                 device_no = device_no,
                 addr = addr,
                 func = 0x0F,
-                expRecBytes = 6
+                // The reply is address, function, start address, coil count and CRC.
+                expRecBytes = 8
             };
 
             p.funcData.AddRange(ProtocolModbusCommon.GetBytes_Big_endian((ushort)p.addr));

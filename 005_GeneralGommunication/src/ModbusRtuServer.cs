@@ -23,7 +23,7 @@ namespace GeneralGommunication
 
         /// <summary>
         /// Frame-gap timer; RecMsg stops it on every chunk and rearms it for 30 ms afterwards, so
-        /// ParsePack runs again once the line falls quiet.
+        /// ParsePack runs once the line falls quiet, on a pool thread, under a lock on recBuf.
         /// </summary>
         private System.Threading.Timer timer3d5t;
 
@@ -50,7 +50,7 @@ namespace GeneralGommunication
 
         private void Timer3d5t_Elapsed(object state)
         {
-            ParsePack();
+            lock (recBuf) ParsePack();
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace GeneralGommunication
                 //数据长度不足
                 logger.Error("REQ 指令字节数不足");
                 // On a short frame or a bad CRC it returns len, so the caller drops everything
-                // received so far.
+                // received so far; a bad CRC gets no reply, as its bytes cannot be trusted.
                 sendBuf = Modbus_DefaultCallback(buf, startIndex, MB_ERR_LEN);
                 return len;
             }
@@ -79,7 +79,7 @@ namespace GeneralGommunication
             {
                 //数据校验不通过
                 logger.Error($"REQ CRC 校验出错 接收:{readCrc:X4} 计算:{calcCrc:X4}");
-                sendBuf = Modbus_DefaultCallback(buf, startIndex, MB_ERR_LRC);
+                sendBuf = null;
                 return len;
             }
             // Address is taken from recBuf rather than buf; this holds only because ParsePack
@@ -145,7 +145,7 @@ namespace GeneralGommunication
             {
                 //数据校验不通过
                 logger.Error($"REQ CRC 校验出错 接收:{readCrc:X4} 计算:{calcCrc:X4}");
-                sendBuf = Modbus_DefaultCallback(buf, startIndex, MB_ERR_LRC);
+                sendBuf = null;
                 return len;
             }
             byte addr = recBuf[0];
@@ -205,7 +205,7 @@ namespace GeneralGommunication
             {
                 //数据校验不通过
                 logger.Error($"REQ CRC 校验出错 接收:{readCrc:X4} 计算:{calcCrc:X4}");
-                sendBuf = Modbus_DefaultCallback(buf, startIndex, MB_ERR_LRC);
+                sendBuf = null;
                 return len;
             }
 
@@ -269,7 +269,7 @@ namespace GeneralGommunication
         {
             timer3d5t.Change(-1, -1);
 
-            recBuf.AddRange(buf);
+            lock (recBuf) recBuf.AddRange(buf);
 
             if (logger.IsDebugEnabled)
             {
@@ -277,10 +277,8 @@ namespace GeneralGommunication
                 logger.Debug($"REQ {str}");
             }
 
-            ParsePack();
-
-            // Rearms a one-shot 30 ms timer; if no more bytes arrive, the elapsed handler reparses
-            // whatever is left in recBuf.
+            // Rearms a one-shot 30 ms timer; if no more bytes arrive, the elapsed handler parses
+            // recBuf, so a request split across reads is parsed whole.
             timer3d5t.Change(30, -1);
         }
 
