@@ -133,19 +133,19 @@ namespace ZennoVia
         }
 
         /// <summary>
-        /// Each connection starts with an empty send buffer and its own SendTask. ReceiveTask
-        /// blocks until the link drops, then SendTask is woken so it ends, and the loop pauses 2 s
-        /// before reconnecting.
+        /// Each connection starts with an empty send buffer, emptied before connecting so nothing
+        /// sent once connected is lost, and its own SendTask. ReceiveTask blocks until the link
+        /// drops, then SendTask is woken so it ends, and the loop pauses 2 s before reconnecting.
         /// </summary>
         private void OnTask()
         {
             while (!cancellation.IsCancellationRequested)
             {
+                lock (sendBuf) sendBuf.Clear();
                 ConnectTask();
 
                 if (IsConnected)
                 {
-                    lock (sendBuf) sendBuf.Clear();
                     Task.Factory.StartNew(SendTask, cancellation.Token);
                     ReceiveTask();
                     sendSignal.Set();
