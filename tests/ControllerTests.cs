@@ -168,6 +168,32 @@ namespace Tests
         }
 
         [Fact]
+        public void EmptyOrFailingBatch_IsDropped()
+        {
+            var core = new QuaviVo2021B2Core();
+            var sent = new List<byte[]>();
+            core.SendMsgEvent += (s, buf) => { if (buf != null) sent.Add(buf); };
+            Assert.ThrowsAny<Exception>(() => core.BuildMultiTrans(() => { }));
+            Assert.Throws<InvalidOperationException>(() => core.BuildMultiTrans(() => throw new InvalidOperationException()));
+            core.GetIn(null, null);
+            Assert.Single(sent);
+        }
+
+        [Fact]
+        public void ServerGetsFrameShorterThanAPrefix_CountsAnErrorAndGoesOn()
+        {
+            var device = new ControllerDevice();
+            int answers = 0;
+            device.SendMsgEvent += s => answers++;
+            // checksum-valid, and matching "IGI" as far as it goes, with the CRC standing for 'G'
+            byte first = Enumerable.Range(0, 256).Select(b => (byte)b).First(b => CRC.CRC8(new[] { b, (byte)'I' }, 0, 2) == (byte)'G');
+            device.RecMsg(Frame(first, (byte)'I'));
+            Assert.Equal(1, device.ErrCnt);
+            device.RecMsg(Frame(0x81, (byte)'I', (byte)'G', (byte)'I'));
+            Assert.Equal(1, answers);
+        }
+
+        [Fact]
         public void UnansweredRequest_SentThreeTimes_ThenTimeOut()
         {
             var core = new QuaviVo2021B2Core();

@@ -148,6 +148,116 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A link whose far end is a function: each write is answered at once with its result.
+        /// </summary>
+        class ScriptedComm : IGeneralComm
+        {
+            readonly Func<byte[], byte[]> answer;
+            public ScriptedComm(Func<byte[], byte[]> answer) { this.answer = answer; }
+            public string Addr { get; set; }
+            public bool IsError => false;
+            public string ErrMsg => null;
+            public bool IsConnected => true;
+            public bool IsRunning => true;
+            public event IGeneralCommDataReceivedHandler DataReceived;
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+            public void Start() { }
+            public void Stop() { }
+            public void DiscardInBuffer() { }
+            public void Write(IEnumerable<byte> buf) => DataReceived?.Invoke(this, answer(buf.ToArray()));
+        }
+
+        static byte[] AsciiFrame(params byte[] data) =>
+            new byte[] { 0x3A }.Concat(ProtocolModbusCommon.HexToAscii(data.Concat(new[] { ProtocolModbusCommon.LRC8(data, 0, data.Length) }).ToArray()))
+                .Concat(new byte[] { 0x0D, 0x0A }).ToArray();
+
+        static byte[] RtuFrame(params byte[] data) =>
+            data.Concat(ProtocolModbusCommon.GetBytes_Little_Endian(ProtocolModbusCommon.CRC16(data, 0, data.Length))).ToArray();
+
+        [Fact]
+        public void CoilWrites_TakeTheirReplies_AndNonHexReplyFails()
+        {
+            // 05 is echoed; 0F is answered with address, function, start and count
+            var ascii = new ModbusAscii();
+            ascii.Init(new ScriptedComm(req => req[4] == (byte)'5' ? req : AsciiFrame(ProtocolModbusCommon.Ascii2Hex(req, 1, 12))));
+            Assert.True(ascii.Do_05(1, 7, true), ascii.ErrMsg);
+            Assert.True(ascii.Do_0F(1, 7, new List<bool> { true, false, true }), ascii.ErrMsg);
+
+            var rtu = new ModbusRtu();
+            rtu.Init(new ScriptedComm(req => req[1] == 0x05 ? req : RtuFrame(req.Take(6).ToArray())));
+            Assert.True(rtu.Do_05(1, 7, true), rtu.ErrMsg);
+            Assert.True(rtu.Do_0F(1, 7, new List<bool> { true, false, true }), rtu.ErrMsg);
+
+            var noisy = AsciiFrame(1, 3, 2, 0, 5);
+            noisy[7] = (byte)'G';
+            ascii = new ModbusAscii();
+            ascii.Init(new ScriptedComm(req => noisy));
+            Assert.False(ascii.Do_03(1, 0, 1, out _));
+            Assert.Equal(ErrorType.Unknown, ascii.Error);
+        }
+
+        [Fact]
+        public void AsciiAsync_PartialReplyBeforeResend_IsDropped()
+        {
+            var modbus = new ModbusAsciiAsync();
+            int sent = 0;
+            object answer = null;
+            modbus.SendMsgEvent += (s, buf) => { if (buf != null) sent++; };
+            modbus.DeviceConnectEvent += (s, e) => { };
+            modbus.AddTran(modbus.Do_03(1, 0, 1, "read", values => values.ToArray(), (ctx, ret) => answer = ret, null));
+            Assert.True(PumpHelper.Until(() => sent == 1));
+            var reply = AsciiFrame(1, 3, 2, 0, 5);
+            modbus.RecMsg(reply.Take(5).ToArray());
+            Assert.True(PumpHelper.Until(() => sent == 2));
+            modbus.RecMsg(reply);
+            Assert.True(PumpHelper.Until(() => answer != null));
+            Assert.Equal(new ushort[] { 5 }, answer);
+        }
+
+        [Fact]
+        public void Slaves_FrameAfterPause_AndSplitRequest_Answered()
+        {
+            var replies = new List<byte[]>();
+            ModbusRegReadWriteHandler access = (device, addr, values) => true;
+
+            var ascii = new ModbusAsciiServer();
+            ascii.Init(access, access, buf => replies.Add(buf.ToArray()), out var asciiRec);
+            // a longer frame broken off, then after a pause a shorter one
+            asciiRec(AsciiFrame(1, 0x10, 0, 0, 0, 3, 6, 0, 1, 0, 2, 0, 3).Take(30));
+            System.Threading.Thread.Sleep(1100);
+            asciiRec(AsciiFrame(1, 3, 0, 0, 0, 1));
+            Assert.Single(replies);
+
+            var rtu = new ModbusRtuServer();
+            rtu.Init(access, access, buf => { lock (replies) replies.Add(buf.ToArray()); }, out var rtuRec);
+            var request = RtuFrame(1, 3, 0, 0, 0, 2);
+            rtuRec(request.Take(5));
+            rtuRec(request.Skip(5));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => replies.Count == 2, 2000));
+            PumpHelper.For(100);
+            Assert.Equal(2, replies.Count);
+            Assert.Equal(0x03, replies[1][1]);
+        }
+
+        [Fact]
+        public void RtuAsync_GoodReplyResetsRetries()
+        {
+            var modbus = new ModbusRtuAsync();
+            var slave = new ModbusRtuServer();
+            ModbusRegReadWriteHandler access = (device, addr, values) => true;
+            slave.Init(access, access, buf => modbus.RecMsg(buf.ToArray()), out var slaveRec);
+            int drop = 1;
+            modbus.SendMsgEvent += (s, buf) => { if (buf != null && System.Threading.Interlocked.Decrement(ref drop) < 0) slaveRec(buf); };
+            int answers = 0;
+            modbus.AddTran(modbus.Do_03(1, 0, 1, "first", values => values.ToArray(), (ctx, ret) => answers++, null));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => answers == 1, 3000));
+            // one more lost request is sent again, not given up
+            drop = 1;
+            modbus.AddTran(modbus.Do_03(1, 0, 1, "second", values => values.ToArray(), (ctx, ret) => answers++, null));
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => answers == 2, 3000));
+        }
+
         [Fact]
         public void Connector_SaveThenLoad_RestoresAddr()
         {

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GeneralGommunication;
+using Xunit;
+using ZennoVia;
+
+namespace Tests
+{
+    public class LinkTests
+    {
+        [Fact]
+        public void Listener_BindsInStart_AndClosesASocketNobodyTakes()
+        {
+            int port = ModbusDevice.FreePort();
+            var listen = new GComm_TcpListen { Addr = "127.0.0.1:" + port };
+            listen.Start();
+            Assert.True(listen.IsRunning);
+            var second = new GComm_TcpListen { Addr = listen.Addr };
+            Assert.ThrowsAny<SocketException>(() => second.Start());
+            Assert.False(second.IsRunning);
+            try
+            {
+                using (var client = new TcpClient { ReceiveTimeout = 3000 })
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                }
+                Socket taken = null;
+                listen.NewConnection += s => taken = s;
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    Assert.True(SpinWait.SpinUntil(() => taken != null, 3000));
+                }
+                taken.Close();
+            }
+            finally { listen.Stop(); }
+        }
+
+        [Fact]
+        public void SpeedMeasuring_RestartTimesFromZero()
+        {
+            var csm = new CommSpeedMeasuring();
+            csm.StartMeasure();
+            Thread.Sleep(700);
+            csm.StopMeasure();
+            Thread.Sleep(300);
+            csm.StartMeasure();
+            csm.IncRec(1000);
+            Thread.Sleep(600);
+            // the first second of the new run is not over yet
+            Assert.Equal(0, csm.CommSpeed);
+            Assert.True(SpinWait.SpinUntil(() => csm.CommSpeed > 0, 3000));
+            csm.StopMeasure();
+        }
+
+        [Fact]
+        public void BoardLink_SendRightAtConnect_IsSent()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var link = new QuaviVo2021Comm_TcpClient { Addr = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port };
+            link.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(link.IsConnected) && link.IsConnected) link.SendMsg(new byte[] { 1 });
+            };
+            link.Start();
+            try
+            {
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    peer.ReceiveTimeout = 3000;
+                    Assert.True(SpinWait.SpinUntil(() => link.IsConnected, 3000));
+                    link.SendMsg(new byte[] { 2 });
+                    var got = new List<byte>();
+                    var buf = new byte[2];
+                    while (got.Count < 2)
+                    {
+                        int n = peer.GetStream().Read(buf, 0, 2 - got.Count);
+                        Assert.True(n > 0);
+                        for (int i = 0; i < n; i++) got.Add(buf[i]);
+                    }
+                    Assert.Equal(new byte[] { 1, 2 }, got);
+                }
+            }
+            finally
+            {
+                link.Stop();
+                listener.Stop();
+            }
+        }
+    }
+}
