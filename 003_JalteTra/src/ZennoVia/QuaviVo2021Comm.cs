@@ -109,7 +109,10 @@ namespace ZennoVia
 
             IsRunning = true;
             cancellation = new CancellationTokenSource();
-            Task.Factory.StartNew(OnTask, cancellation.Token);
+            // Each run is handed its own token source, so a run still ending after a quick Stop
+            // and Start sees its own cancellation, not the new run's.
+            var runCancellation = cancellation;
+            Task.Factory.StartNew(() => OnTask(runCancellation), cancellation.Token);
         }
 
         /// <summary>
@@ -137,17 +140,17 @@ namespace ZennoVia
         /// sent once connected is lost, and its own SendTask. ReceiveTask blocks until the link
         /// drops, then SendTask is woken so it ends, and the loop pauses 2 s before reconnecting.
         /// </summary>
-        private void OnTask()
+        private void OnTask(CancellationTokenSource cancellation)
         {
             while (!cancellation.IsCancellationRequested)
             {
                 lock (sendBuf) sendBuf.Clear();
-                ConnectTask();
+                ConnectTask(cancellation);
 
                 if (IsConnected)
                 {
-                    Task.Factory.StartNew(SendTask, cancellation.Token);
-                    ReceiveTask();
+                    Task.Factory.StartNew(() => SendTask(cancellation), cancellation.Token);
+                    ReceiveTask(cancellation);
                     sendSignal.Set();
                 }
 
@@ -168,7 +171,7 @@ namespace ZennoVia
         /// The 1 s receive timeout makes the receive loop wake at least once a second to check for
         /// cancellation.
         /// </summary>
-        private void ConnectTask()
+        private void ConnectTask(CancellationTokenSource cancellation)
         {
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             sock.Blocking = true;
@@ -204,7 +207,7 @@ namespace ZennoVia
 
 
 
-        private void ReceiveTask()
+        private void ReceiveTask(CancellationTokenSource cancellation)
         {
             // 64 KiB receive buffer. Each chunk is copied out before RecMsg is raised, so the
             // buffer can be reused.
@@ -267,7 +270,7 @@ namespace ZennoVia
         /// SendMsg or the end of the connection sets sendSignal; a signal set before the wait is
         /// kept, so none is lost. It ends with the connection.
         /// </summary>
-        private void SendTask()
+        private void SendTask(CancellationTokenSource cancellation)
         {
             while (!cancellation.IsCancellationRequested && IsConnected)
             {
