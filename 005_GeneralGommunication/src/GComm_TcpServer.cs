@@ -98,7 +98,8 @@ namespace GeneralGommunication
         void ReceiveTask()
         {
             var buf = new byte[65536];
-            while (cts_readTask.IsCancellationRequested == false)
+            // A failed send clears IsConnected, which also ends this loop.
+            while (cts_readTask.IsCancellationRequested == false && IsConnected)
             {
                 int len = 0;
                 try

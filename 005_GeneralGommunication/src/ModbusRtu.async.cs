@@ -201,6 +201,7 @@ namespace GeneralGommunication
                 Transactions.Clear();
                 currTran = null;
                 retryCnt = 0;
+                currPack.Clear();
             }
             timer3d5t.Stop();
             timerTimeOut.Stop();
