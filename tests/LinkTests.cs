@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -23,7 +24,7 @@ namespace Tests
             Assert.False(second.IsRunning);
             try
             {
-                using (var client = new TcpClient { ReceiveTimeout = 3000 })
+                using (var client = new TcpClient { ReceiveTimeout = 8000 })
                 {
                     client.Connect(IPAddress.Loopback, port);
                     Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
@@ -33,7 +34,7 @@ namespace Tests
                 using (var client = new TcpClient())
                 {
                     client.Connect(IPAddress.Loopback, port);
-                    Assert.True(SpinWait.SpinUntil(() => taken != null, 3000));
+                    Assert.True(PumpHelper.Until(() => taken != null, 8000));
                 }
                 taken.Close();
             }
@@ -53,7 +54,7 @@ namespace Tests
             Thread.Sleep(600);
             // the first second of the new run is not over yet
             Assert.Equal(0, csm.CommSpeed);
-            Assert.True(SpinWait.SpinUntil(() => csm.CommSpeed > 0, 3000));
+            Assert.True(PumpHelper.Until(() => csm.CommSpeed > 0, 8000));
             csm.StopMeasure();
         }
 
@@ -72,8 +73,8 @@ namespace Tests
             {
                 using (var peer = listener.AcceptTcpClient())
                 {
-                    peer.ReceiveTimeout = 3000;
-                    Assert.True(SpinWait.SpinUntil(() => link.IsConnected, 3000));
+                    peer.ReceiveTimeout = 8000;
+                    Assert.True(PumpHelper.Until(() => link.IsConnected, 8000));
                     link.SendMsg(new byte[] { 2 });
                     var got = new List<byte>();
                     var buf = new byte[2];
@@ -83,7 +84,8 @@ namespace Tests
                         Assert.True(n > 0);
                         for (int i = 0; i < n; i++) got.Add(buf[i]);
                     }
-                    Assert.Equal(new byte[] { 1, 2 }, got);
+                    // the SendMsg made at connect and the test's can come in either order
+                    Assert.Equal(new byte[] { 1, 2 }, got.OrderBy(b => b));
                 }
             }
             finally

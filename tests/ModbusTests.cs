@@ -234,7 +234,7 @@ namespace Tests
             var request = RtuFrame(1, 3, 0, 0, 0, 2);
             rtuRec(request.Take(5));
             rtuRec(request.Skip(5));
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => replies.Count == 2, 2000));
+            Assert.True(PumpHelper.Until(() => replies.Count == 2, 8000));
             PumpHelper.For(100);
             Assert.Equal(2, replies.Count);
             Assert.Equal(0x03, replies[1][1]);
@@ -251,11 +251,11 @@ namespace Tests
             modbus.SendMsgEvent += (s, buf) => { if (buf != null && System.Threading.Interlocked.Decrement(ref drop) < 0) slaveRec(buf); };
             int answers = 0;
             modbus.AddTran(modbus.Do_03(1, 0, 1, "first", values => values.ToArray(), (ctx, ret) => answers++, null));
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => answers == 1, 3000));
+            Assert.True(PumpHelper.Until(() => answers == 1, 8000));
             // one more lost request is sent again, not given up
             drop = 1;
             modbus.AddTran(modbus.Do_03(1, 0, 1, "second", values => values.ToArray(), (ctx, ret) => answers++, null));
-            Assert.True(System.Threading.SpinWait.SpinUntil(() => answers == 2, 3000));
+            Assert.True(PumpHelper.Until(() => answers == 2, 8000));
         }
 
         [Fact]

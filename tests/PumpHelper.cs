@@ -3,6 +3,10 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows.Threading;
 
+// The links' timeouts are a few hundred milliseconds, and test classes run side by side keep
+// enough threads blocked to delay timer callbacks past them: the classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
