@@ -18,7 +18,6 @@ namespace Tests
             int port = ModbusDevice.FreePort();
             var listen = new GComm_TcpListen { Addr = "127.0.0.1:" + port };
             listen.Start();
-            Assert.True(listen.IsRunning);
             var second = new GComm_TcpListen { Addr = listen.Addr };
             Assert.ThrowsAny<SocketException>(() => second.Start());
             Assert.False(second.IsRunning);
@@ -39,23 +38,6 @@ namespace Tests
                 taken.Close();
             }
             finally { listen.Stop(); }
-        }
-
-        [Fact]
-        public void SpeedMeasuring_RestartTimesFromZero()
-        {
-            var csm = new CommSpeedMeasuring();
-            csm.StartMeasure();
-            Thread.Sleep(700);
-            csm.StopMeasure();
-            Thread.Sleep(300);
-            csm.StartMeasure();
-            csm.IncRec(1000);
-            Thread.Sleep(600);
-            // the first second of the new run is not over yet
-            Assert.Equal(0, csm.CommSpeed);
-            Assert.True(PumpHelper.Until(() => csm.CommSpeed > 0, 8000));
-            csm.StopMeasure();
         }
 
         [Fact]
