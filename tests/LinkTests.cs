@@ -41,7 +41,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BoardLink_SendRightAtConnect_IsSent()
+        public void BoardLink_SendRightAtConnect_IsSent_AndPeerCloseNoticed()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -68,6 +68,9 @@ namespace Tests
                     }
                     // the SendMsg made at connect and the test's can come in either order
                     Assert.Equal(new byte[] { 1, 2 }, got.OrderBy(b => b));
+                    // the link notices the board closing it
+                    peer.Close();
+                    Assert.True(PumpHelper.Until(() => !link.IsConnected, 8000));
                 }
             }
             finally
