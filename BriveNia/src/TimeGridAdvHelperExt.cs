@@ -24,8 +24,7 @@ namespace BriveNia
             if (i < 0) i = 0;
             if (i > dataPool.Count() - 1) i = dataPool.Count() - 1;
             // Takes from the clamped index through the newest sample inclusive.
-            var data = dataPool.GetRange(i, dataPool.Count() - 1 - i + 1);
-            return data;
+            return dataPool.GetRange(i, dataPool.Count() - 1 - i + 1);
         }
         /// <summary>
         /// Same index rule as above for both ends; the out end time is the time of the last sample
@@ -51,8 +50,7 @@ namespace BriveNia
             // Moves back from newestTime by the samples dropped after ei; e.g. Count 1000, ei 989
             // gives newestTime minus 10 ms.
             response_endTime = newestTime - TimeSpan.FromMilliseconds(dataPool.Count() - 1 - ei);
-            var data = dataPool.GetRange(bi, ei - bi + 1);
-            return data;
+            return dataPool.GetRange(bi, ei - bi + 1);
         }
         /// <summary>
         /// Shifts ad and ad2 earlier by their own lag in samples so each row lines up with its
@@ -68,21 +66,20 @@ namespace BriveNia
             if (l < 0) return false;
 
             int rmv_end = maxDelay;
-            // Walking forward is required: row j reads rows j+lag, which are later and not yet
+            // Walking forward is required: row i reads rows i+lag, which are later and not yet
             // overwritten.
             for (int i = 0; i <= l; i++)
             {
-                int j = i;
-                int j_1 = j + ad1Lag;
-                int j_2 = j + ad2Lag;
+                int j_1 = i + ad1Lag;
+                int j_2 = i + ad2Lag;
                 if (j_1 > dataPool.Count() - 1) { continue; }
                 else
                 {
                     if (j_2 > dataPool.Count() - 1) continue;
-                    DateTimeUnit5 d = dataPool[j];
+                    DateTimeUnit5 d = dataPool[i];
                     d.ad = dataPool[j_1].ad;
                     d.ad2 = dataPool[j_2].ad2;
-                    dataPool[j] = d;
+                    dataPool[i] = d;
                 }
             }
 
@@ -182,22 +179,22 @@ namespace BriveNia
                     {
                         for (int missing_gp = pre_gp; missing_gp < gp; missing_gp++)
                         {
-                            toGrid_step1(grids_ad1_sum, grids_ad1_cnt, gridLen, missing_gp, ad);
-                            toGrid_step1(grids_ad2_sum, grids_ad2_cnt, gridLen, missing_gp, ad2);
+                            addToGrid(grids_ad1_sum, grids_ad1_cnt, gridLen, missing_gp, ad);
+                            addToGrid(grids_ad2_sum, grids_ad2_cnt, gridLen, missing_gp, ad2);
                         }
                     }
                     else
                     {
                         for (int missing_gp = pre_gp; missing_gp > gp; missing_gp--)
                         {
-                            toGrid_step1(grids_ad1_sum, grids_ad1_cnt, gridLen, missing_gp, ad);
-                            toGrid_step1(grids_ad2_sum, grids_ad2_cnt, gridLen, missing_gp, ad2);
+                            addToGrid(grids_ad1_sum, grids_ad1_cnt, gridLen, missing_gp, ad);
+                            addToGrid(grids_ad2_sum, grids_ad2_cnt, gridLen, missing_gp, ad2);
                         }
                     }
 
                 }
-                toGrid_step1(grids_ad1_sum, grids_ad1_cnt, gridLen, gp, ad);
-                toGrid_step1(grids_ad2_sum, grids_ad2_cnt, gridLen, gp, ad2);
+                addToGrid(grids_ad1_sum, grids_ad1_cnt, gridLen, gp, ad);
+                addToGrid(grids_ad2_sum, grids_ad2_cnt, gridLen, gp, ad2);
                 pre_gp = gp;
             }
             for (int i = 0; i < gridLen; i++)
@@ -227,7 +224,7 @@ namespace BriveNia
                 gridsOfAd2 = grids_ad2_sum;
             }
         }
-        static void toGrid_step1(int[] grids_sum, int[] grids_cnt, int gridLen, int grid_idx, int ad)
+        static void addToGrid(int[] grids_sum, int[] grids_cnt, int gridLen, int grid_idx, int ad)
         {
             if (grid_idx < 0 || grid_idx >= gridLen) return; // 这个是错误数据
             // Invalid readings are neither summed nor counted, so they cannot pull an average

@@ -37,7 +37,7 @@ namespace BriveNia
             this.PropertyChanged += IsReadyContext_PropertyChanged;
         }
 
-        private void IsReadyContext_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void IsReadyContext_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // IsReady is skipped because updateIsReady sets it, and reacting to that change would
             // re-enter updateIsReady.

@@ -98,7 +98,7 @@ namespace BriveNia.Inc
         /// </summary>
         void Backw(int serial, CallBackHandler asyncDelegate, object asyncContext);
         void Org(int serial, CallBackHandler asyncDelegate, object asyncContext);
-        void RunTo(int serial, int targetPos, CallBackHandler asyncDelegate, object asyncContext);
+        void RunTo(int targetPos, int serial, CallBackHandler asyncDelegate, object asyncContext);
         /// <summary>
         /// Stop decelerates; EStop is the emergency variant.
         /// </summary>

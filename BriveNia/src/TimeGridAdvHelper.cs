@@ -164,7 +164,7 @@ namespace BriveNia
             if (DataPool.Count > 1)
             {
                 var prev = DataPool[DataPool.Count - 2];
-                rls.ichanged = (ushort)((prev.istatus) ^ (istatus));
+                rls.ichanged = (ushort)(prev.istatus ^ istatus);
                 if (rls.ichanged != 0)
                 {
                     rls.isIstatusChanged = true;
@@ -303,7 +303,6 @@ namespace BriveNia
                 }
                 else
                 {
-                    last = dsp.Last();
                     if (last.dt == time)
                     {
                         dsp.RemoveAt(dsp.Count() - 1);

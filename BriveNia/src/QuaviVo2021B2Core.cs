@@ -393,7 +393,7 @@ namespace BriveNia
         /// </summary>
         public void SetOutPorts(ushort mask, ushort value, CallBackHandler asyncDelegate, object asyncContext)
         {
-            List<byte> datas = new System.Collections.Generic.List<byte>();
+            List<byte> datas = new List<byte>();
             datas.AddRange(BitConverter.GetBytes(mask));
             datas.AddRange(BitConverter.GetBytes(value));
 
@@ -603,7 +603,7 @@ namespace BriveNia
         // 取得運動參數_Dec.時間
         public void GetRunParam_DecTime(CallBackHandler asyncDelegate, object asyncContext)
         {
-            COMMREQ COMMREQ_Rpd =
+            COMMREQ COMMREQ_RpD =
                new COMMREQ()
                {
                    Prefix = COMMREQ.ToPrefix("RpD"),
@@ -611,7 +611,7 @@ namespace BriveNia
                    ParseFuncPack = (b, i) => BitConverter.ToUInt32(b, i)
                };
 
-            var tran = new COMMREQ_Transaction() { commReq = COMMREQ_Rpd };
+            var tran = new COMMREQ_Transaction() { commReq = COMMREQ_RpD };
             tran.asyncDelegate = asyncDelegate;
             tran.asyncContext = asyncContext;
 
@@ -793,7 +793,7 @@ namespace BriveNia
         public void GetSysParam_MotorType(CallBackHandler asyncDelegate, object asyncContext)
         {
 
-            COMMREQ COMMREQ_RpG_P =
+            COMMREQ COMMREQ_PG_P =
                 new COMMREQ()
                 {
                     Prefix = COMMREQ.ToPrefix("PG", P_Saved_Index_Op_Mode),
@@ -808,7 +808,7 @@ namespace BriveNia
                     }
                 };
 
-            var tran = new COMMREQ_Transaction() { commReq = COMMREQ_RpG_P };
+            var tran = new COMMREQ_Transaction() { commReq = COMMREQ_PG_P };
             tran.asyncDelegate = asyncDelegate;
             tran.asyncContext = asyncContext;
 

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Media.Media3D;
 
 namespace BriveNia
 {
