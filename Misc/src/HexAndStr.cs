@@ -149,7 +149,7 @@ namespace Misc
 
                     string function = m.Groups[1].Value;
                     string valueStr = m.Groups[2].Value;
-                    if (((new string[] { "1", "2", "4" }) as IEnumerable<string>).Contains(function))     // 功能1/2/4 - 转义数值
+                    if (new string[] { "1", "2", "4" }.Contains(function))     // 功能1/2/4 - 转义数值
                     {
                         int valueInt;
                         if (!intTryParse(valueStr, out valueInt))

@@ -64,12 +64,12 @@ namespace Misc
         {
             // The shift is done on int and then narrowed, so for b of 16 or more the bit is lost
             // and v is unchanged.
-            v |= (ushort)((ushort)1 << b);
+            v |= (ushort)(1 << b);
         }
 
         public static void SIGNBIT(ref byte v, int b)
         {
-            v |= (byte)((byte)1 << b);
+            v |= (byte)(1 << b);
         }
 
 
@@ -86,11 +86,11 @@ namespace Misc
         {
             // For b outside the type's width the mask is all ones after narrowing, so nothing is
             // cleared.
-            v &= (ushort)~((ushort)1 << b);
+            v &= (ushort)~(1 << b);
         }
         public static void CLEARBIT(ref byte v, int b)
         {
-            v &= (byte)~((byte)1 << b);
+            v &= (byte)~(1 << b);
         }
 
         /// <summary>

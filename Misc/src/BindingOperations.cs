@@ -17,10 +17,7 @@ namespace Misc
         /// <param name="index">指定index</param>
         public static void SetBinding(INotifyPropertyChanged src, string srcPropertyName, IList target, int index)
         {
-            Type t1 = src.GetType();
-            Type t3 = target.GetType();
-
-            PropertyInfo pi_s = t1.GetProperty(srcPropertyName);
+            PropertyInfo pi_s = src.GetType().GetProperty(srcPropertyName);
             if (pi_s == null)
                 return;
 
@@ -104,11 +101,8 @@ namespace Misc
         /// <param name="mode">绑定方式</param>
         public static void SetBinding(INotifyPropertyChanged src, string srcPropertyName, INotifyPropertyChanged target, string targetPropertyName, BindingMode mode)
         {
-            Type t1 = src.GetType();
-            Type t2 = target.GetType();
-
-            PropertyInfo pi_s = t1.GetProperty(srcPropertyName);
-            PropertyInfo pi_t = t2.GetProperty(targetPropertyName);
+            PropertyInfo pi_s = src.GetType().GetProperty(srcPropertyName);
+            PropertyInfo pi_t = target.GetType().GetProperty(targetPropertyName);
 
             // An unknown property name on either side leaves everything unbound and raises no
             // error.
