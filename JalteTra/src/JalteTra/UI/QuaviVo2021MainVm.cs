@@ -698,7 +698,7 @@ namespace JalteTra.UI
             var b = wdSaveSendMsg.ShowDialog();
             if (b == true)
             {
-                SendMsgList.Add(wdSaveSendMsg.regMsg);
+                SendMsgList.Add(wdSaveSendMsg.reqMsg);
                 SaveSurplusSec = 5;
             }
         }
@@ -715,8 +715,8 @@ namespace JalteTra.UI
             var b = wdSaveSendMsg.ShowDialog();
             if (b == true)
             {
-                reqMsg.Msg = wdSaveSendMsg.regMsg.Msg;
-                reqMsg.Description = wdSaveSendMsg.regMsg.Description;
+                reqMsg.Msg = wdSaveSendMsg.reqMsg.Msg;
+                reqMsg.Description = wdSaveSendMsg.reqMsg.Description;
                 SaveSurplusSec = 5;
             }
         }

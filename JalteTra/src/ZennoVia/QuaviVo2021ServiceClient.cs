@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
-using PropertyChanged;
 using NLog;
 using System.Diagnostics;
 
@@ -63,155 +62,23 @@ namespace ZennoVia
     public class QuaviVo2021ServiceClient : IQuaviVo2021, INotifyPropertyChanged
     {
 
-        public string Addr
-        {
-            get => addr;
-            set
-            {
-                if (string.Equals(addr, value, StringComparison.Ordinal))
-                    return;
-                addr = value;
+        public string Addr { get; set; } = "COM14";
+        public DateTime Now { get; private set; }
+        public ushort AD { get; private set; }
+        public ushort AD2 { get; private set; }
+        public ushort ENC1 { get; private set; }
+        public ushort ENC2 { get; private set; }
+        public ushort In { get; private set; }
+        public ushort Out { get; private set; }
 
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Addr)));
-            }
-        }
-        public DateTime Now
-        {
-            get => now;
-            private set
-            {
-                if (DateTime.Equals(now, value))
-                    return;
-                now = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Now)));
-            }
-        }
-        public ushort AD
-        {
-            get => ad;
-            private set
-            {
-                if (ad == value)
-                    return;
-                ad = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(AD)));
-            }
-        }
-        public ushort AD2
-        {
-            get => ad2;
-            private set
-            {
-                if (ad2 == value)
-                    return;
-                ad2 = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(AD2)));
-            }
-        }
-        public ushort ENC1
-        {
-            get => enc1;
-            private set
-            {
-                if (enc1 == value)
-                    return;
-                enc1 = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ENC1)));
-            }
-        }
-        public ushort ENC2
-        {
-            get => enc2;
-            private set
-            {
-                if (enc2 == value)
-                    return;
-                enc2 = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ENC2)));
-            }
-        }
-        public ushort In
-        {
-            get => inn;
-            private set
-            {
-                if (inn == value)
-                    return;
-                inn = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(In)));
-            }
-        }
-        public ushort Out
-        {
-            get => outt;
-            private set
-            {
-                if (outt == value)
-                    return;
-                outt = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Out)));
-            }
-        }
-
-        public int ResetCnt
-        {
-            get => resetCnt;
-            private set
-            {
-                if (resetCnt == value)
-                    return;
-                resetCnt = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ResetCnt)));
-            }
-        }
+        public int ResetCnt { get; private set; }
 
         public event TimeGridEventHandler TimeGridEvent;
 
-        public double CommSpeed
-        {
-            get => commSpeed;
-            private set
-            {
-                if (commSpeed == value)
-                    return;
-                commSpeed = value;
+        public double CommSpeed { get; private set; }
+        public double PackSpeed { get; private set; }
 
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(CommSpeed)));
-            }
-        }
-        public double PackSpeed
-        {
-            get => packSpeed;
-            private set
-            {
-                if (packSpeed == value)
-                    return;
-                packSpeed = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(PackSpeed)));
-            }
-        }
-
-        public int ErrCnt
-        {
-            get => errCnt;
-            private set
-            {
-                if (errCnt == value)
-                    return;
-                errCnt = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ErrCnt)));
-            }
-        }
+        public int ErrCnt { get; private set; }
 
 
 
@@ -219,61 +86,11 @@ namespace ZennoVia
         public event PackEventHandler FuncSendPackEvent;
         public event PackEventHandler FuncRecPackEvent;
         public event PackEventHandler DataRecPackEvent;
-        public bool IsRunning
-        {
-            get => isRunning;
-            private set
-            {
-                if (isRunning == value)
-                    return;
-                isRunning = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsRunning)));
-            }
-        }
+        public bool IsRunning { get; private set; }
 
 
 
 
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string addr = "COM14";
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private DateTime now;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ushort ad;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ushort ad2;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ushort enc1;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ushort enc2;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ushort inn;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private ushort outt;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int resetCnt;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private double commSpeed;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private double packSpeed;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private int errCnt;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool isRunning;
         CancellationTokenSource cancellationTokenSource;
 
         IQuaviVo2021Comm comm;
@@ -435,7 +252,7 @@ namespace ZennoVia
         {
             for (int i = 0; i < recBuf.Count(); i++)
             {
-                if (recBuf[i] == (byte)0x7E)
+                if (recBuf[i] == 0x7E)
                 {
                     if (currPack.Count > 0)
                     {

@@ -1,11 +1,9 @@
 using System;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO.Ports;
 using Misc;
 using System.Threading;
 using System.Threading.Tasks;
-using PropertyChanged;
 
 namespace ZennoVia
 {
@@ -15,73 +13,15 @@ namespace ZennoVia
     /// </summary>
     public class QuaviVo2021Comm_SerialPort : IQuaviVo2021Comm
     {
-        public string Addr
-        {
-            get => addr;
-            set
-            {
-                if (string.Equals(addr, value, StringComparison.Ordinal))
-                    return;
-                addr = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Addr)));
-            }
-        }
+        public string Addr { get; set; }
         public bool IsError => !string.IsNullOrEmpty(ErrMsg);
-        public string ErrMsg
-        {
-            get => errMsg;
-            private set
-            {
-                if (string.Equals(errMsg, value, StringComparison.Ordinal))
-                    return;
-                errMsg = value;
+        public string ErrMsg { get; private set; }
 
-                // IsError is derived from ErrMsg, so both are notified together.
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsError)));
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ErrMsg)));
-            }
-        }
-
-        public bool IsConnected
-        {
-            get => isConnected;
-            private set
-            {
-                if (isConnected == value)
-                    return;
-                isConnected = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsConnected)));
-            }
-        }
-        public bool IsRunning
-        {
-            get => isRunning;
-            private set
-            {
-                if (isRunning == value)
-                    return;
-                isRunning = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsRunning)));
-            }
-        }
+        public bool IsConnected { get; private set; }
+        public bool IsRunning { get; private set; }
 
         public event Action<byte[]> RecMsg;
 
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string addr;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string errMsg;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool isConnected;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool isRunning;
         private SerialPort sp;
         private CancellationTokenSource cancellation;
         private Task task;

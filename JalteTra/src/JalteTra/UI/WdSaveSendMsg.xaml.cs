@@ -5,24 +5,24 @@ namespace JalteTra.UI {
     ///     WdSaveSendMsg.xaml 的交互逻辑
     /// </summary>
     public partial class WdSaveSendMsg : Window {
-        public ReqMsg regMsg;
+        public ReqMsg reqMsg;
 
         public WdSaveSendMsg() {
             InitializeComponent();
         }
 
         public void Init(string msg) {
-            regMsg = new ReqMsg();
-            regMsg.Msg = msg;
-            // Each Init replaces regMsg and rebinds the view to the new object.
-            DataContext = regMsg;
+            reqMsg = new ReqMsg();
+            reqMsg.Msg = msg;
+            // Each Init replaces reqMsg and rebinds the view to the new object.
+            DataContext = reqMsg;
         }
 
         public void Init(string msg, string description) {
-            regMsg             = new ReqMsg();
-            regMsg.Msg         = msg;
-            regMsg.Description = description;
-            DataContext        = regMsg;
+            reqMsg             = new ReqMsg();
+            reqMsg.Msg         = msg;
+            reqMsg.Description = description;
+            DataContext        = reqMsg;
         }
 
         private void btnOkClick(object sender, RoutedEventArgs e) {

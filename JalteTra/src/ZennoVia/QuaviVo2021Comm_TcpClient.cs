@@ -2,13 +2,11 @@ using Misc;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using PropertyChanged;
 
 namespace ZennoVia
 {
@@ -19,74 +17,15 @@ namespace ZennoVia
     {
         public event Action<byte[]> RecMsg;
 
-        public string Addr
-        {
-            get => addr;
-            set
-            {
-                if (string.Equals(addr, value, StringComparison.Ordinal))
-                    return;
-                addr = value;
-
-                // RemoteEp is computed from Addr, so it is notified along with it.
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(RemoteEp)));
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Addr)));
-            }
-        }
+        public string Addr { get; set; }
         private IPEndPoint RemoteEp => Addr.ToIPEndPoint();
 
         public bool IsError => !string.IsNullOrEmpty(ErrMsg);
-        public string ErrMsg
-        {
-            get => errMsg;
-            private set
-            {
-                if (string.Equals(errMsg, value, StringComparison.Ordinal))
-                    return;
-                errMsg = value;
+        public string ErrMsg { get; private set; }
 
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsError)));
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(ErrMsg)));
-            }
-        }
+        public bool IsRunning { get; private set; }
+        public bool IsConnected { get; private set; }
 
-        public bool IsRunning
-        {
-            get => isRunning;
-            private set
-            {
-                if (isRunning == value)
-                    return;
-                isRunning = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsRunning)));
-            }
-        }
-        public bool IsConnected
-        {
-            get => isConnected;
-            private set
-            {
-                if (isConnected == value)
-                    return;
-                isConnected = value;
-
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(IsConnected)));
-            }
-        }
-
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string addr;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private string errMsg;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool isRunning;
-        [DoNotNotify]
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool isConnected;
         private Socket sock;
         private CancellationTokenSource cancellation;
         private AutoResetEvent sendSignal = new AutoResetEvent(false);
