@@ -19,55 +19,13 @@ namespace ZaldaTo
             }
         }
 
-        string _ErrMsg;
-        public string ErrMsg
-        {
-            get { return _ErrMsg; }
-            private set
-            {
-                if (string.Equals(_ErrMsg, value)) return;
-                _ErrMsg = value;
-                // IsError is derived from ErrMsg, so it is raised here as well.
-                OnPropertyChanged(PropertyChangeArgs.IsError);
-                OnPropertyChanged(PropertyChangeArgs.ErrMsg);
-            }
-        }
+        public string ErrMsg { get; private set; }
 
-        int _ErrCnt;
-        public int ErrCnt
-        {
-            get { return _ErrCnt; }
-            private set
-            {
-                if (_ErrCnt == value) return;
-                _ErrCnt = value;
-                OnPropertyChanged(PropertyChangeArgs.ErrCnt);
-            }
-        }
+        public int ErrCnt { get; private set; }
 
-        bool _IsConnected;
-        public bool IsConnected
-        {
-            get { return _IsConnected; }
-            private set
-            {
-                if (_IsConnected == value) return;
-                _IsConnected = value;
-                OnPropertyChanged(PropertyChangeArgs.IsConnected);
-            }
-        }
+        public bool IsConnected { get; private set; }
 
-        int _ID;
-        public int ID
-        {
-            get { return _ID; }
-            set
-            {
-                if (ID == value) return;
-                _ID = value;
-                OnPropertyChanged(PropertyChangeArgs.ID);
-            }
-        }
+        public int ID { get; set; }
         #endregion
 
         #region Fields
@@ -244,52 +202,20 @@ namespace ZaldaTo
             }
             set
             {
-                if (ID == value) return;
                 if (core != null)
                 {
                     core.ID = value;
                 }
-                OnPropertyChanged(PropertyChangeArgs.ID);
             }
         }
-         /// <summary>
-         /// Default only. Init replaces it with the interval passed in.
-         /// </summary>
-         TimeSpan _UpdateInterval = TimeSpan.FromSeconds(0.5);
-        public TimeSpan UpdateInterval
-        {
-            get { return _UpdateInterval; }
-            protected set
-            {
-                if (TimeSpan.Equals(_UpdateInterval, value)) return;
-                _UpdateInterval = value;
-                OnPropertyChanged(PropertyChangeArgs.UpdateInterval);
-            }
-        }
+        /// <summary>
+        /// Default only. Init replaces it with the interval passed in.
+        /// </summary>
+        public TimeSpan UpdateInterval { get; protected set; } = TimeSpan.FromSeconds(0.5);
 
-        uint _HvCurrent;
-        public uint HvCurrent
-        {
-            get { return _HvCurrent; }
-            private set
-            {
-                if (_HvCurrent == value) return;
-                _HvCurrent = value;
-                OnPropertyChanged(PropertyChangeArgs.HvCurrent);
-            }
-        }
+        public uint HvCurrent { get; private set; }
 
-        uint _IanCurrent;
-        public uint IanCurrent
-        {
-            get { return _IanCurrent; }
-            private set
-            {
-                if (_IanCurrent == value) return;
-                _IanCurrent = value;
-                OnPropertyChanged(PropertyChangeArgs.IanCurrent);
-            }
-        }
+        public uint IanCurrent { get; private set; }
 
         public ZaldaToCore Core
         {
@@ -337,9 +263,8 @@ namespace ZaldaTo
         {
             if (!connector.IsConnected) return;
             // Skips queuing while a previous read for this ID is still pending, so requests do not
-            // pile up when the device answers slower than the interval. The string must equal the
-            // transaction name, nameof(GetCurrentValue).
-            if (modbus.Contain(ID, "GetCurrentValue")) return;
+            // pile up when the device answers slower than the interval.
+            if (modbus.Contain(ID, nameof(ZaldaToCore.GetCurrentValue))) return;
 
             this.core.GetCurrentValue(GetCurrentValueDelegate, this);
         }
