@@ -14,7 +14,7 @@ namespace GeneralGommunication
     /// TCP client that connects to Addr, relays received bytes, and retries every 2 s after a
     /// failure or disconnect until Stop.
     /// </summary>
-    public class GComm_TcpClient : GeneralGommunication.IGeneralComm, INotifyPropertyChanged
+    public class GComm_TcpClient : IGeneralComm, INotifyPropertyChanged
     {
         public Logger logger;
 

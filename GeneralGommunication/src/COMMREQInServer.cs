@@ -67,7 +67,7 @@ namespace GeneralGommunication {
                     data.Add( (byte)temp );
                 } else if ( c is byte ) {
                     byte temp = (byte)c;
-                    data.Add( (byte)temp );
+                    data.Add( temp );
                 } else if ( c is int ) {
                     int temp = (int)c;
                     // Ints keep only their low byte, so 256 becomes 0x00.

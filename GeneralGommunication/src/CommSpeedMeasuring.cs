@@ -106,7 +106,7 @@ namespace GeneralGommunication
 
             lock (this)
             {
-                (recCnt) += cnt;
+                recCnt += cnt;
             }
         }
 
@@ -118,7 +118,7 @@ namespace GeneralGommunication
 
             lock (this)
             {
-                (packCnt) += (cnt);
+                packCnt += cnt;
             }
         }
 

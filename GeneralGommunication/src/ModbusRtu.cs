@@ -468,7 +468,7 @@ namespace GeneralGommunication
             p.funcData.Add((byte)(datas.Count() * 2));
             for (int i = 0; i < datas.Count(); i++)
             {
-                p.funcData.AddRange(ProtocolModbusCommon.GetBytes_Big_endian((ushort)datas.ElementAt(i)));
+                p.funcData.AddRange(ProtocolModbusCommon.GetBytes_Big_endian(datas.ElementAt(i)));
             }
 
             return SendAndWaitForReponse(p);

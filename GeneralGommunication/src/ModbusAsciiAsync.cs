@@ -279,7 +279,7 @@ namespace GeneralGommunication
                     retryCnt = 0;
 
                     #region 解析报文 及 数据返回
-                    ParsePack2();
+                    ParseReply();
 
                     #endregion
                 }
@@ -496,7 +496,7 @@ namespace GeneralGommunication
             return false;
         }
 
-        void ParsePack2()
+        void ParseReply()
         {
             int deviceNo;
             lock (Transactions)
